@@ -1,0 +1,11 @@
+namespace IxtaNex.DataInterface
+{
+    public enum BeforeAndAfterItemType
+    {
+        IosToDrive,
+        AverageIoTime,
+        IOPS,
+        IoAmountDone,
+        CPU,
+    }
+}

@@ -1,0 +1,11 @@
+namespace IxtaNex.DataInterface
+{
+    public enum BenefitAnalyzerState
+    {
+        NotStarted,
+        InProgress,
+        Complete,
+        Canceled,
+        Paused
+    }
+}

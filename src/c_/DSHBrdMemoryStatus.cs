@@ -1,0 +1,9 @@
+namespace IxtaNex
+{
+    public enum DSHBrdMemoryStatus
+    {
+        Normal = 1,
+        Warning,
+        Error
+    };
+}

@@ -1,0 +1,9 @@
+namespace IxtaNex
+{
+    public enum DiskType
+    {
+        DISK_UNKNOWN = 0,
+        DISK_HDD,
+        DISK_SSD
+    }
+}

@@ -1,0 +1,9 @@
+namespace IxtaNex
+{
+    public enum DkJobType
+    { 
+        None = 0,
+        AutomaticJob,
+        BootTimeJob
+    }
+}

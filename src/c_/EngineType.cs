@@ -1,0 +1,10 @@
+namespace IxtaNex
+{
+    public enum EngineType
+    {
+        REGULAR = 0,
+        CYPRESS,
+        TVE,
+        iFaast
+    }
+}

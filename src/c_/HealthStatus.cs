@@ -1,0 +1,12 @@
+namespace IxtaNex
+{
+    public enum HealthStatus
+    {
+		DISK_HEALTH_UNKNOWN,
+		DISK_HEALTH_HEALTHY,
+		DISK_HEALTH_INFORMATION,
+		DISK_HEALTH_WARNING,
+		DISK_HEALTH_CRITICAL,
+		DISK_HEALTH_FAILED
+    }
+}

@@ -1,0 +1,10 @@
+namespace IxtaNex
+{
+    public enum ManualStatus
+    {
+        Successfull = 0,
+        InvalidDataInput,
+        ActivationFailed,
+        PartialSuccess
+    }
+}

@@ -1,0 +1,12 @@
+namespace IxtaNex
+{
+    public enum ProductStatus
+    {
+        Successfull = 0,
+        Exist,
+        InvalidKey,
+        UpgradeError,
+        UpgradeSuccessfull,
+        Unknown
+    }
+}

@@ -1,0 +1,9 @@
+namespace IxtaNex
+{
+    public enum SmartStatus
+    {
+        DISABLED = 0,
+        ENABLED = 1,
+        UNAVAILABLE = 2
+    }
+}
