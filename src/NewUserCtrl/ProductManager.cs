@@ -140,7 +140,7 @@ namespace IxtaNex
 
         public bool IsDkDCServer()
         {
-            return (7 == DkProductData.ProductNameID[DkProductData.productCode, DkProductData.LocalEdition]);
+            return (8 == DkProductData.ProductNameID[DkProductData.productCode, DkProductData.LocalEdition]);
         }
 
         public bool IsDkLite()

@@ -5,6 +5,7 @@ namespace IxtaNex
         Successfull = 0,
         Exist,
         InvalidKey,
+        Invalid,
         UpgradeError,
         UpgradeSuccessfull,
         Unknown

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Zalvodor.Core;
+using Diskeeper.Core;
 
 namespace IxtaNex
 {

@@ -3,7 +3,7 @@ using System.Xml;
 using System.IO;
 using System.Collections.Generic;
 using System.Globalization;
-using Zalvodor.Core;
+using Diskeeper.Core;
 
 
 namespace IxtaNex

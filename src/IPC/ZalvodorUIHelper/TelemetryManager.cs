@@ -4,7 +4,7 @@ using System.Xml;
 using System.Text;
 using System.Globalization;
 using System.IO;
-using Zalvodor.Core;
+using Diskeeper.Core;
 
 namespace IxtaNex
 {

@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 
-using Zalvodor.Core;
+using Diskeeper.Core;
 
 namespace IxtaNex
 {

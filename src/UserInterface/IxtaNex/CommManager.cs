@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Collections.Concurrent;
 
-using Zalvodor.Core;
+using Diskeeper.Core;
 
 
 namespace IxtaNex

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
 using System.Xml;
-using Zalvodor.Core;
+using Diskeeper.Core;
 using Microsoft.Win32;
 
 namespace IxtaNex

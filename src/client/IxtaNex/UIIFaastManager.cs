@@ -5,7 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Xml;
-using Zalvodor.Core;
+using Diskeeper.Core;
 using Dkcom;
 
 namespace IxtaNex

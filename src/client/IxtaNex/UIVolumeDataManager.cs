@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using Microsoft.Win32;
-using Zalvodor.Core;
+using Diskeeper.Core;
 
 namespace IxtaNex
 {

@@ -1,33 +1,10 @@
 using System;
 using System.Xml;
 using System.ServiceProcess;
-using Zalvodor.Service;
-using Zalvodor.Service.Impl;
-using Zalvodor.Service.Local;
-using Zalvodor.MachineManagement;
-using Zalvodor.Common;
-using Zalvodor.Core;
+using Diskeeper.Core;
 
 namespace IxtaNex
 {
-    public enum ProductStatus
-    {
-        Successfull,
-        Exist,
-        InvalidKey,
-        Invalid,
-        Unknown
-    }
-    
-    public enum ManualStatus
-    {
-        Successfull,
-        InvalidDataInput,
-        ActivationFailed,
-        PartialSuccess
-    }
-
-
     public class ActivationManager
     {
         private const UInt32 kiHoursInYear = 8760;

@@ -67,7 +67,7 @@ namespace IxtaNex
         private DashboardDataMgr()
         {
             
-            Zalvodor.Core.RpcCommMgr.UIUpdate += new Zalvodor.Core.UIUpdateEventHandler(getDashboardData);
+            Diskeeper.Core.RpcCommMgr.UIUpdate += new Diskeeper.Core.UIUpdateEventHandler(getDashboardData);
         }
         public static DashboardDataMgr GetInstance()
         {
@@ -96,13 +96,13 @@ namespace IxtaNex
             int endHour, 
             int peakType)
         {
-            Zalvodor.Core.RpcCommMgr.GetInstance().RequestDashboardData(dayType, startGMTTime, endGMTTime, hourType, startHour, endHour, peakType);
+            Diskeeper.Core.RpcCommMgr.GetInstance().RequestDashboardData(dayType, startGMTTime, endGMTTime, hourType, startHour, endHour, peakType);
 
         }
         #endregion
         #region protected methods
 
-        protected void getDashboardData(Object sender, Zalvodor.Core.DkUIEventArgs e)
+        protected void getDashboardData(Object sender, Diskeeper.Core.DkUIEventArgs e)
         {
 
             if (e.CmdId != 9626)
