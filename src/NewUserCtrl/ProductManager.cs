@@ -630,6 +630,7 @@ namespace IxtaNex
 
         public void RequestDashBoardRefreshTimeout_sec()
         {
+            RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
             RegistryManager.GetInstance().RequestRegistryData(2, "\\UserSettings", "DashboardRefreshInterval");
         }
 

@@ -108,6 +108,10 @@ namespace DKService
 
             RegistryCommands.Register(_commands);
             ConfigCommands.Register(_commands);
+            ProductCommands.Register(_commands);
+            LicenceCommands.Register(_commands);
+            SettingsCommands.Register(_commands);
+            ListCommands.Register(_commands);
         }
 
         public StateStore State

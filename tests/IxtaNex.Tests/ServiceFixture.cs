@@ -26,12 +26,12 @@ namespace IxtaNex.Tests
 
         public void WriteState(string name, string xml)
         {
-            File.WriteAllText(Path.Combine(StateDir, name + ".xml"), xml);
+            Host.State.Save(name, XElement.Parse(xml));
         }
 
         public XElement ReadState(string name)
         {
-            return XElement.Load(Path.Combine(StateDir, name + ".xml"));
+            return Host.State.Load(name);
         }
 
         public void Dispose()
@@ -44,6 +44,24 @@ namespace IxtaNex.Tests
     [CollectionDefinition("service")]
     public class ServiceCollection : ICollectionFixture<ServiceFixture>
     {
+    }
+
+    /// <summary>
+    /// Counts the raisings of the events it handles.
+    /// </summary>
+    public class EventCounter
+    {
+        private int _count;
+
+        public int Count
+        {
+            get { return _count; }
+        }
+
+        public void Handler(object sender, EventArgs e)
+        {
+            Interlocked.Increment(ref _count);
+        }
     }
 
     public static class Wait
@@ -63,6 +81,25 @@ namespace IxtaNex.Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        /// <summary>
+        /// Subscribes to an event, makes the request and waits until the event has come TIMES times.
+        /// </summary>
+        public static void ForEvent(Action<UpdateEventHandler> subscribe, Action<UpdateEventHandler> unsubscribe, Action request, int times = 1)
+        {
+            EventCounter counter = new EventCounter();
+            UpdateEventHandler handler = counter.Handler;
+            subscribe(handler);
+            try
+            {
+                request();
+                Assert.True(Until(() => counter.Count >= times));
+            }
+            finally
+            {
+                unsubscribe(handler);
+            }
         }
     }
 }
