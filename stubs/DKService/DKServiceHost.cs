@@ -112,6 +112,8 @@ namespace DKService
             LicenceCommands.Register(_commands);
             SettingsCommands.Register(_commands);
             ListCommands.Register(_commands);
+            EngineCommands.Register(_commands);
+            MeasuredCommands.Register(_commands);
         }
 
         public StateStore State

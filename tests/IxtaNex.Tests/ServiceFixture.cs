@@ -67,11 +67,11 @@ namespace IxtaNex.Tests
     public static class Wait
     {
         /// <summary>
-        /// Waits up to ten seconds for CONDITION.
+        /// Waits up to MILLISECONDS, ten seconds unless told, for CONDITION.
         /// </summary>
-        public static bool Until(Func<bool> condition)
+        public static bool Until(Func<bool> condition, int milliseconds = 10000)
         {
-            DateTime end = DateTime.Now.AddSeconds(10);
+            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
             while (!condition())
             {
                 if (DateTime.Now > end)
@@ -89,16 +89,26 @@ namespace IxtaNex.Tests
         public static void ForEvent(Action<UpdateEventHandler> subscribe, Action<UpdateEventHandler> unsubscribe, Action request, int times = 1)
         {
             EventCounter counter = new EventCounter();
-            UpdateEventHandler handler = counter.Handler;
-            subscribe(handler);
+            Around(() => subscribe(counter.Handler), () => unsubscribe(counter.Handler), request, () => counter.Count >= times);
+        }
+
+        public static void ForEvent(Action<UIVolumeUpdateEventHandler> subscribe, Action<UIVolumeUpdateEventHandler> unsubscribe, Action request, int times = 1)
+        {
+            EventCounter counter = new EventCounter();
+            Around(() => subscribe(counter.Handler), () => unsubscribe(counter.Handler), request, () => counter.Count >= times);
+        }
+
+        private static void Around(Action subscribe, Action unsubscribe, Action request, Func<bool> done)
+        {
+            subscribe();
             try
             {
                 request();
-                Assert.True(Until(() => counter.Count >= times));
+                Assert.True(Until(done));
             }
             finally
             {
-                unsubscribe(handler);
+                unsubscribe();
             }
         }
     }
