@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Diskeeper.Core;
+using IxtaNex;
 
 namespace DKService
 {
@@ -97,6 +98,7 @@ namespace DKService
         private readonly int _port;
         private readonly StateStore _state;
         private readonly Dictionary<uint, CommandHandler> _commands = new Dictionary<uint, CommandHandler>();
+        private readonly Dictionary<string, DkNetHandler> _dkNetHandlers = new Dictionary<string, DkNetHandler>();
         private readonly List<ServiceConnection> _connections = new List<ServiceConnection>();
         private readonly object _commandLock = new object();
         private TcpListener _listener;
@@ -114,6 +116,7 @@ namespace DKService
             ListCommands.Register(_commands);
             EngineCommands.Register(_commands);
             MeasuredCommands.Register(_commands);
+            DkNetRequest.Register(_dkNetHandlers);
         }
 
         public StateStore State
@@ -198,6 +201,12 @@ namespace DKService
 
         private void Dispatch(ServiceConnection connection, uint cmdId, byte[] body)
         {
+            if (cmdId == RpcFrame.DkNetRequest)
+            {
+                DispatchDkNet(connection, body);
+                return;
+            }
+
             CommandHandler handler;
             if (!_commands.TryGetValue(cmdId, out handler))
             {
@@ -210,16 +219,36 @@ namespace DKService
             request.Args = XElement.Parse(Encoding.UTF8.GetString(body));
             request.State = _state;
             request.Connection = connection;
+            Run(cmdId.ToString(), () => handler(request));
+        }
 
+        private void DispatchDkNet(ServiceConnection connection, byte[] body)
+        {
+            DkNetRequest request = DkNetRequest.Parse(body);
+            request.State = _state;
+            request.Connection = connection;
+
+            DkNetHandler handler;
+            if (!_dkNetHandlers.TryGetValue(request.Destination + " " + request.Verb, out handler))
+            {
+                Console.Error.WriteLine("DKService stand-in: {0} {1} is not known", request.Destination, request.Verb);
+                request.Reply(ConstantAPP_STATUS._STATUS_NOT_SUPPORTED, "");
+                return;
+            }
+            Run(request.Verb, () => handler(request));
+        }
+
+        private void Run(string command, Action handler)
+        {
             lock (_commandLock)
             {
                 try
                 {
-                    handler(request);
+                    handler();
                 }
                 catch (Exception ex)
                 {
-                    Console.Error.WriteLine("DKService stand-in: command {0} failed: {1}", cmdId, ex);
+                    Console.Error.WriteLine("DKService stand-in: {0} failed: {1}", command, ex);
                 }
             }
         }

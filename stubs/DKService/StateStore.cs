@@ -35,6 +35,18 @@ namespace DKService
             return Load(name) ?? new XElement(root);
         }
 
+        /// <summary>
+        /// The text of NAME.xml as it stands, or null while the folder has none.
+        /// </summary>
+        public string LoadText(string name)
+        {
+            lock (_lock)
+            {
+                string path = PathOf(name);
+                return File.Exists(path) ? File.ReadAllText(path) : null;
+            }
+        }
+
         public void Save(string name, XElement document)
         {
             lock (_lock)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using DKService;
@@ -22,11 +23,27 @@ namespace IxtaNex.Tests
 
             Host = new DKServiceHost(IxtaNex.Properties.Settings.Default.ServicePort, StateDir);
             Host.Start();
+
+            // As the UI does, it joins the DK_Net link
+            DK_NetAPI.DK_NetStartup();
+            DK_NetAPI.CreateNode(new StringBuilder("UI"));
+            DK_NetAPI.JoinNet(new StringBuilder(""), new StringBuilder(""), new StringBuilder("localhost"), new StringBuilder("DKService"),
+                new StringBuilder(256), 256, new StringBuilder(256), 256);
         }
 
         public void WriteState(string name, string xml)
         {
             Host.State.Save(name, XElement.Parse(xml));
+        }
+
+        public void WriteText(string name, string text)
+        {
+            File.WriteAllText(Path.Combine(StateDir, name + ".xml"), text);
+        }
+
+        public void DeleteState(string name)
+        {
+            File.Delete(Path.Combine(StateDir, name + ".xml"));
         }
 
         public XElement ReadState(string name)

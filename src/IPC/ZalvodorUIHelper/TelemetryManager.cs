@@ -160,8 +160,7 @@ namespace IxtaNex
             byte[] buffer = uniEncoding.GetBytes(strWriter.ToString());
             UInt32 buflen = (UInt32)buffer.Length;
 
-            //buflen + sizeof(wchar_t)
-            uRetError = DK_NetAPI.SendRequest(Path, ID, new StringBuilder("text/xml"), buflen + 2, buffer, out ulRequestID);
+            uRetError = DK_NetAPI.SendRequest(Path, ID, new StringBuilder("text/xml"), buflen, buffer, out ulRequestID);
             if (uRetError != 0)
                 LogHelper.Log("SaveConfigData Status: " + uRetError.ToString());
         }

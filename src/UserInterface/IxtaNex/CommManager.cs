@@ -177,7 +177,10 @@ namespace IxtaNex
                     if (_callBackFunc.ContainsKey(task.requestUID))
                     {
                         ResponseCallbacks cb = _callBackFunc[task.requestUID];
-                        cb.SuccessCallback(task.status, task.content);
+                        if (task.status != 0 && cb.FailureCallback != null)
+                            cb.FailureCallback(task.status, task.content);
+                        else
+                            cb.SuccessCallback(task.status, task.content);
                         cb = null;
 
                         if (!_callBackFunc.TryRemove(task.requestUID, out cb))

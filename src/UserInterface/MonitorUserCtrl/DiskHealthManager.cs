@@ -513,7 +513,7 @@ namespace IxtaNex
             uint length = (uint)arrByte.Length;
             ulong taskId;
 
-            rv = DK_NetAPI.SendRequest(key, name, new StringBuilder("text/xml"), length + 2, arrByte, out taskId);
+            rv = DK_NetAPI.SendRequest(key, name, new StringBuilder("text/xml"), length, arrByte, out taskId);
             if (rv != 0)
             {                       
                 LogHelper.Log("SaveDiskHealthConfigData Status: " + rv);
@@ -707,7 +707,7 @@ namespace IxtaNex
             byte[] arrByte = encoding.GetBytes(xmlDataSB.ToString());
             uint length = (uint)arrByte.Length;
 
-            rv = DK_NetAPI.SendRequest(key, name, new StringBuilder("text/xml"), length + 2, arrByte, out taskId);
+            rv = DK_NetAPI.SendRequest(key, name, new StringBuilder("text/xml"), length, arrByte, out taskId);
 
 
             if (rv == 0)

@@ -38,6 +38,12 @@ namespace Diskeeper.Core
     /// </summary>
     public static class RpcFrame
     {
+        /// <summary>
+        /// A request of the DK_Net link: its id (8 bytes), destination and verb (each a 4-byte byte count,
+        /// then UTF-16), then the content. The reply's frame id is the status; its body the request id, then the content.
+        /// </summary>
+        public const uint DkNetRequest = 6001;
+
         public static void Write(Stream stream, uint cmdId, byte[] body)
         {
             byte[] frame = new byte[8 + body.Length];
