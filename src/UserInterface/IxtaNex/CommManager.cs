@@ -95,7 +95,7 @@ namespace IxtaNex
         private readonly object _locker = new object();
         private Thread _worker;
         private volatile bool _stop;
-        private static CommManager _commManager = null;
+        private static CommManager _commManager = new CommManager();
 
         public static CommManager GetInstance()
         {
