@@ -20,8 +20,8 @@ namespace DKService
     public static class EngineCommands
     {
         public const string VolumeDocument = "volumes";
-        public const int ProgressSteps = 4;
-        public const int StepMilliseconds = 100;
+        private const int ProgressSteps = 4;
+        private const int StepMilliseconds = 100;
 
         private const uint Analyze = 0;
         private const uint Defrag = 1;

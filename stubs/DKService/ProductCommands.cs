@@ -10,7 +10,7 @@ namespace DKService
 {
     public static class ProductCommands
     {
-        public const uint TotalTrialDays = 30;
+        private const uint TotalTrialDays = 30;
         public const string ActivationDocument = "activation";
         private const string ProductDocument = "product";
         private const uint ProfileCompleted = 53;
