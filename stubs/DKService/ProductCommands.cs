@@ -4,6 +4,7 @@
 // from the InstallTime of the registry.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace DKService
@@ -32,7 +33,10 @@ namespace DKService
 
         private static void RequestProductData(Request request)
         {
-            XElement product = request.State.LoadOrNew(ProductDocument, "ProductData");
+            // Whatever the document holds, the reply carries one ProductData: its first, with the computed trial fields
+            XElement product = request.State.LoadOrNew(ProductDocument, "ProductData").DescendantsAndSelf("ProductData").FirstOrDefault()
+                ?? new XElement("ProductData");
+            product.Descendants("ProductData").Remove();
             foreach (string field in _trialFields)
             {
                 product.Elements(field).Remove();

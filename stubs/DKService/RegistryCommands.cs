@@ -81,6 +81,11 @@ namespace DKService
 
         private static void SaveRegistryData(Request request)
         {
+            // InstallTime is the service's own figure: the UI may read it, not save it
+            if (request.Arg("path") == "" && request.Arg("key") == "InstallTime")
+            {
+                return;
+            }
             bool isString = request.ArgNumber("type") == (long)NSRegistryType.REG_SZ;
             Store(request.State, request.Arg("path"), request.Arg("key"), request.Arg(isString ? "strvalue" : "dWord"));
         }

@@ -37,7 +37,7 @@ namespace IxtaNex.Tests
                 productCode, edition, fields));
             _service.WriteState("activation",
                 "<Activation><ActivationData><licenseeName>Ada</licenseeName><eiid>E-9</eiid></ActivationData></Activation>");
-            RegistryManager.GetInstance().SaveRegistryData(1, "", "InstallTime", (uint)installTime, "");
+            RegistryCommands.Store(_service.Host.State, "", "InstallTime", installTime.ToString());
 
             RequestProductData();
             return installTime;
