@@ -235,20 +235,26 @@ namespace DKService
                 request.Reply(ConstantAPP_STATUS._STATUS_NOT_SUPPORTED, "");
                 return;
             }
-            Run(request.Verb, () => handler(request));
+            // Every request is answered, a handler's failure with a failure status
+            if (!Run(request.Verb, () => handler(request)))
+            {
+                request.Reply(ConstantAPP_STATUS._STATUS_ERROR, "");
+            }
         }
 
-        private void Run(string command, Action handler)
+        private bool Run(string command, Action handler)
         {
             lock (_commandLock)
             {
                 try
                 {
                     handler();
+                    return true;
                 }
                 catch (Exception ex)
                 {
                     Console.Error.WriteLine("DKService stand-in: {0} failed: {1}", command, ex);
+                    return false;
                 }
             }
         }

@@ -1,6 +1,6 @@
 // Stand-in for the product's DKService: its side of the DK_Net link (destination and verb, UTF-16 XML
 // content both ways). Reads answer the document of the --state folder as it stands, or the "not found"
-// status while there is none; writes store the content and answer nothing.
+// status while there is none; writes store the content and answer their status with no content.
 //   telemetryconfig.xml, telemetry.xml                      Telemetry
 //   diskhealth.xml, diskhealthconfig.xml, diskraw.xml,
 //   alerts.xml (<Alerts><Data DiskGuid TimeStamp AlertLevel Description/></Alerts>)   DiskHealthMon
@@ -69,6 +69,15 @@ namespace DKService
             Reply(text == null ? ConstantAPP_STATUS._STATUS_NOT_FOUND : ConstantAPP_STATUS._STATUS_SUCCESS, text ?? "");
         }
 
+        /// <summary>
+        /// Stores DOCUMENT as NAME and answers success with no content.
+        /// </summary>
+        public void SaveDocument(string name, XElement document)
+        {
+            State.Save(name, document);
+            Reply(ConstantAPP_STATUS._STATUS_SUCCESS, "");
+        }
+
         public static void Register(Dictionary<string, DkNetHandler> handlers)
         {
             const string Telemetry = "/localnet/DKService/Telemetry ";
@@ -76,7 +85,7 @@ namespace DKService
             const string IntelliMemory = "/localnet/DKService/IntelliMemory ";
 
             handlers[Telemetry + "TelemetryConfig-Read"] = r => r.ReplyDocument("telemetryconfig");
-            handlers[Telemetry + "TelemetryConfig-Write"] = r => r.State.Save("telemetryconfig", r.ContentXml());
+            handlers[Telemetry + "TelemetryConfig-Write"] = r => r.SaveDocument("telemetryconfig", r.ContentXml());
             handlers[Telemetry + "TelemetryData"] = r => r.ReplyDocument("telemetry");
             handlers[DiskHealth + "DiskHealthData"] = r => r.ReplyDocument("diskhealth");
             handlers[DiskHealth + "DiskHealthConfig-Read"] = r => r.ReplyDocument("diskhealthconfig");
@@ -102,9 +111,10 @@ namespace DKService
             catch (Exception ex)
             {
                 Console.Error.WriteLine("DKService stand-in: the disk health mail password does not decrypt: {0}", ex.Message);
+                request.Reply(ConstantAPP_STATUS._STATUS_INVALID_PARAMETER, "");
                 return;
             }
-            request.State.Save("diskhealthconfig", config);
+            request.SaveDocument("diskhealthconfig", config);
         }
 
         // The filter of the last RequestAlertHistory, which ResponseAlertHistory repeats

@@ -53,6 +53,24 @@ namespace IxtaNex.Tests
             Assert.Equal(3u, _telemetry.configData.MonLevel);
         }
 
+        [Fact]
+        public void EverySaveIsAnsweredSoTheLinkOutlivesItsPendingSlots()
+        {
+            _service.WriteState("telemetryconfig", "<TelemetryConfig><TelemetryMon MonLevel='1'/></TelemetryConfig>");
+            RequestTelemetryConfig();
+
+            // The link holds 1,024 requests that wait for their answer
+            for (int batch = 0; batch < 11; batch++)
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    _telemetry.SaveConfigData();
+                }
+                RequestTelemetryConfig();
+                Assert.True(_telemetry.configDataEnable);
+            }
+        }
+
         private void RequestTelemetryData()
         {
             Wait.ForEvent(h => TelemetryManager.OnUpdatedTelemetryData += h, h => TelemetryManager.OnUpdatedTelemetryData -= h, _telemetry.RequestData);
@@ -231,6 +249,21 @@ namespace IxtaNex.Tests
 
             RequestAlerts(60, "G1", AlertLevel.CRITICAL);
             Assert.Equal(new[] { "failing", "old" }, _diskHealth.healthAlertHistoryList.Select(a => a.Description));
+        }
+
+        [Fact]
+        public void FailuresAreAnsweredAndTheRepliesAfterThemStillCome()
+        {
+            // A request whose handler fails (an alert without its level) is answered with a failure: the history comes empty
+            _service.WriteState("alerts", "<Alerts><Data DiskGuid='G1' TimeStamp='0' Description='no level'/></Alerts>");
+            RequestAlerts(0, "", AlertLevel.INFORMATION);
+            Assert.Empty(_diskHealth.healthAlertHistoryList);
+
+            // A save that fails (a mail password that does not decrypt here) is answered with a failure no callback waits for
+            _diskHealth.healthConfigData.Password = "XxYyWwQq";
+            _diskHealth.healthConfigData.EncrPassword = Convert.ToBase64String(Encoding.UTF8.GetBytes("not encrypted"));
+            _diskHealth.SaveDiskHealthConfigData();
+            RequestAlerts(0, "", AlertLevel.INFORMATION);
         }
     }
 }

@@ -192,15 +192,19 @@ namespace IxtaNex
                     {
                         LogHelper.Log("Before: CommManager.Work() 2");
 
+                        bool waiting;
                         lock (_locker)
                         {
                             LogHelper.Log("In:     CommManager.Work() 2");
                             _responseComList.Enqueue(task);
+                            // Wait for a callback only while no queued response has one
+                            waiting = !_responseComList.Any(r => _callBackFunc.ContainsKey(r.requestUID));
                         }
 
                         LogHelper.Log("After:  CommManager.Work() 2");
 
-                        _wh.WaitOne();
+                        if (waiting)
+                            _wh.WaitOne();
                     }
 
                 }
