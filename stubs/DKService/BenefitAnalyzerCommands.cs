@@ -1,9 +1,9 @@
 // Stand-in for the product's DKService: the benefit analyzer, a state machine kept in
 // benefitanalyzer.xml. Start runs its three phases (AnalysisPhase, ImprovementPhase, PostAnalysis),
-// each of PhaseMinutes; Skip moves on to the next phase, keeping each phase's start time, and after
-// the last one completes with the results of benefitresults.xml
-// (<Results><OverallPerformance/><BeforeAndAfterDetails/></Results>); Cancel ends it with an error
-// value; Reset (the UI's PauseAnalysis) starts over.
+// each of PhaseMinutes, the next beginning when one's time is up; Skip moves on to the next phase at
+// once, keeping each phase's start time, and after the last one completes with the results of
+// benefitresults.xml (<Results><OverallPerformance/><BeforeAndAfterDetails/></Results>); Cancel ends
+// it with an error value; Reset (the UI's PauseAnalysis) starts over.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,9 +27,36 @@ namespace DKService
             handlers[destination + "PauseAnalysis"] = Reset;
         }
 
+        // The analyzer as it stands now: each phase whose PhaseMinutes have passed has moved on at the time it was due
         private static XElement Load(DkNetRequest request)
         {
-            return request.State.LoadOrNew(Document, "BenefitAnalyzer");
+            XElement analyzer = request.State.LoadOrNew(Document, "BenefitAnalyzer");
+            while (State(analyzer) == "InProgress")
+            {
+                DateTime due = DateTime.FromFileTime((long)analyzer.Elements("Phase").Last().Attribute("Time")).AddMinutes(PhaseMinutes);
+                if (due > DateTime.Now || !MoveOn(request, analyzer, due))
+                {
+                    break;
+                }
+            }
+            return analyzer;
+        }
+
+        // Begins the next phase at TIME, or after the last one completes while there are results; false when it cannot
+        private static bool MoveOn(DkNetRequest request, XElement analyzer, DateTime time)
+        {
+            int started = analyzer.Elements("Phase").Count();
+            if (started < _phases.Length)
+            {
+                analyzer.Add(new XElement("Phase", new XAttribute("Type", _phases[started]), new XAttribute("Time", time.ToFileTime())));
+                return true;
+            }
+            if (request.State.Load("benefitresults") == null)
+            {
+                return false;
+            }
+            analyzer.SetAttributeValue("CurrentState", "Complete");
+            return true;
         }
 
         private static string State(XElement analyzer)
@@ -57,17 +84,9 @@ namespace DKService
         private static void Skip(DkNetRequest request)
         {
             XElement analyzer = Load(request);
-            int started = analyzer.Elements("Phase").Count();
             if (State(analyzer) == "InProgress")
             {
-                if (started < _phases.Length)
-                {
-                    analyzer.Add(new XElement("Phase", new XAttribute("Type", _phases[started]), new XAttribute("Time", DateTime.Now.ToFileTime())));
-                }
-                else if (request.State.Load("benefitresults") != null)
-                {
-                    analyzer.SetAttributeValue("CurrentState", "Complete");
-                }
+                MoveOn(request, analyzer, DateTime.Now);
             }
             Save(request, analyzer);
         }

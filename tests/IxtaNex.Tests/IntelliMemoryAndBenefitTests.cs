@@ -113,14 +113,19 @@ namespace IxtaNex.Tests
                 command);
         }
 
-        [Fact]
-        public void BenefitAnalysisRunsItsPhasesToItsResults()
+        private void WriteBenefitResults()
         {
             string metrics = string.Concat(Enum.GetNames(typeof(ImprovementMetric)).Select((name, i) =>
                 string.Format("<Metric Type='{0}' Value='{1}'/>", name, 10 + i)));
             _service.WriteState("benefitresults", "<Results><OverallPerformance>" + metrics + "</OverallPerformance>" +
                 "<BeforeAndAfterDetails><Item Type='IOPS' BeforeValue='1200' AfterValue='1900'/>" +
                 "<Item Type='CPU' BeforeValue='9' AfterValue='7'/></BeforeAndAfterDetails></Results>");
+        }
+
+        [Fact]
+        public void BenefitAnalysisRunsItsPhasesToItsResults()
+        {
+            WriteBenefitResults();
 
             AnalyzerCommand(_analyzer.ResetBenefitAnalysis);
             Assert.Equal(BenefitAnalyzerState.NotStarted, _analyzer.CurrentState);
@@ -147,6 +152,27 @@ namespace IxtaNex.Tests
             Assert.True(_analyzer.AnalysisPhaseStartTime > DateTime.Now.AddMinutes(-1));
             Assert.True(_analyzer.AnalysisPhaseStartTime <= _analyzer.ImprovementPhaseStartTime);
             Assert.True(_analyzer.ImprovementPhaseStartTime <= _analyzer.PostAnalysisPhaseStartTime);
+        }
+
+        [Fact]
+        public void BenefitAnalysisPhasesMoveOnWhenTheirTimeIsUp()
+        {
+            WriteBenefitResults();
+            Action<double> startedDaysAgo = days => _service.WriteState("benefitanalyzer", string.Format(
+                "<BenefitAnalyzer CurrentState='InProgress'><Settings IntelliMemory='1' DefragEnabled='1' DefragMode='2'/>" +
+                "<Phase Type='AnalysisPhase' Time='{0}'/></BenefitAnalyzer>", DateTime.Now.AddDays(-days).ToFileTime()));
+
+            startedDaysAgo(1.5);
+            AnalyzerCommand(_analyzer.RequestState);
+            Assert.Equal(BenefitAnalyzerState.InProgress, _analyzer.CurrentState);
+            Assert.InRange(_analyzer.MinutesRemaining, 2159, 2160);
+
+            // Each phase began when the one before it was due to end
+            startedDaysAgo(4);
+            AnalyzerCommand(_analyzer.RequestState);
+            Assert.Equal(BenefitAnalyzerState.Complete, _analyzer.CurrentState);
+            Assert.Equal(_analyzer.AnalysisPhaseStartTime.AddDays(1), _analyzer.ImprovementPhaseStartTime);
+            Assert.Equal(_analyzer.AnalysisPhaseStartTime.AddDays(2), _analyzer.PostAnalysisPhaseStartTime);
         }
 
         [Fact]
