@@ -120,6 +120,7 @@ namespace IxtaNex.Tests
             Assert.Equal(123456UL, data.ioEliminatedTotal);
             Assert.Equal(1.5, data.ioResponseTime);
             Assert.Equal(new[] { 80UL, 90UL, 100UL, 110UL }, data.HourlyDataList.Select(h => h.IOEliminatedTotal));
+            Assert.True(data.DashboardDataAvailable);
         }
 
         private static string JobLogEntry(string volume, int daysAgo, int eliminated)

@@ -178,6 +178,7 @@ namespace IxtaNex
             XmlNodeList nodeListHourlyData = xmlResult.SelectNodes("//DashboardData//Hour");           
             PopulateHourlyData(nodeListHourlyData);
             #endregion
+            dashboardDataAvailable = true;
             DashboardDataChanged();
         }
 
