@@ -24,11 +24,13 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/socket.h>
+#include <time.h>
 #include <unistd.h>
 
 #define DK_NET_REQUEST 6001u        /* Diskeeper.Core.RpcFrame.DkNetRequest */
 #define DFAPI_E_COM 0xA101F001u     /* the request could not be sent */
 #define MAX_PENDING 1024
+#define SLOT_WAIT_SECONDS 5         /* how long a request waits for a reply to free a slot */
 
 typedef uint16_t wchar16;           /* CharSet.Unicode strings are UTF-16 */
 
@@ -39,6 +41,7 @@ typedef struct
 } Pending;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t slot_freed = PTHREAD_COND_INITIALIZER;
 static int service = -1;
 static int port = -1;
 static uint64_t last_id = 0;
@@ -109,6 +112,7 @@ static MonoDomain *take_pending(uint64_t id)
         {
             domain = pending[i].domain;
             pending[i].domain = NULL;
+            pthread_cond_signal(&slot_freed);
             break;
         }
     }
@@ -323,12 +327,20 @@ int DK_NetSendRequest(const wchar16 *destination, const wchar16 *request, const 
     }
 
     int sent = 0;
+    struct timespec until;
+    clock_gettime(CLOCK_REALTIME, &until);
+    until.tv_sec += SLOT_WAIT_SECONDS;
     pthread_mutex_lock(&lock);
     int slot = -1;
-    for (int i = 0; i < MAX_PENDING && slot < 0; i++)
+    /* Every slot taken: wait for a reply to free one */
+    do
     {
-        slot = pending[i].domain == NULL ? i : -1;
+        for (int i = 0; i < MAX_PENDING && slot < 0; i++)
+        {
+            slot = pending[i].domain == NULL ? i : -1;
+        }
     }
+    while (slot < 0 && pthread_cond_timedwait(&slot_freed, &lock, &until) == 0);
     if (slot >= 0 && (service >= 0 || connect_service()))
     {
         uint64_t id = ++last_id;

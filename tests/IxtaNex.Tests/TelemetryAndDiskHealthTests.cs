@@ -60,15 +60,12 @@ namespace IxtaNex.Tests
             RequestTelemetryConfig();
 
             // The link holds 1,024 requests that wait for their answer
-            for (int batch = 0; batch < 11; batch++)
+            for (int i = 0; i < 1100; i++)
             {
-                for (int i = 0; i < 100; i++)
-                {
-                    _telemetry.SaveConfigData();
-                }
-                RequestTelemetryConfig();
-                Assert.True(_telemetry.configDataEnable);
+                _telemetry.SaveConfigData();
             }
+            RequestTelemetryConfig();
+            Assert.True(_telemetry.configDataEnable);
         }
 
         private void RequestTelemetryData()
