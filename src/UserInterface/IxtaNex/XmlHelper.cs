@@ -264,7 +264,7 @@ namespace IxtaNex
                     noteBuilder.Append("0");
             }
             else
-                noteBuilder.Append(NodeValue.ToString());
+                noteBuilder.Append(System.Security.SecurityElement.Escape(NodeValue.ToString()));
             noteBuilder.Append("</");
             noteBuilder.Append(nodeName);
             noteBuilder.Append(">");
@@ -277,11 +277,11 @@ namespace IxtaNex
         {
             if (string.IsNullOrEmpty(input)) return input;
 
-            return input.Replace("&amp;", "&")
-                        .Replace("&lt;", "<")
+            return input.Replace("&lt;", "<")
                         .Replace("&gt;", ">")
                         .Replace("&quot;", "\"")
-                        .Replace("&apos;", "'");
+                        .Replace("&apos;", "'")
+                        .Replace("&amp;", "&");
         }
     }
 }

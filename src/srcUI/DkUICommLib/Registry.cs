@@ -86,7 +86,6 @@ namespace IxtaNex
             {
                 case (int)NSRegistryType.REG_SZ:
                     registryValueString = XmlHelper.UnescapeXML(XmlHelper.GetXmlStringValue(hNode, "strvalue"));
-                    registryValueString = XmlHelper.GetXmlStringValue(hNode, "strvalue");
                     StringDataChanged();
                     break;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -195,12 +194,7 @@ namespace Diskeeper.Core
             StringBuilder sb = new StringBuilder("<" + element + ">");
             for (int i = 0; i < namesAndValues.Length; i += 2)
             {
-                object value = namesAndValues[i + 1];
-                if (value is string)
-                {
-                    value = SecurityElement.Escape((string)value);
-                }
-                sb.Append(XmlHelper.BuildNoteString((string)namesAndValues[i], value));
+                sb.Append(XmlHelper.BuildNoteString((string)namesAndValues[i], namesAndValues[i + 1]));
             }
             return sb.Append("</" + element + ">").ToString();
         }
@@ -380,7 +374,8 @@ namespace Diskeeper.Core
                     "TVEAutoDefragOption", config.TVEAutoDefragOption,
                     "TVEAuto2DefragOption", config.TVEAuto2DefragOption,
                     "TVEManualDefragOption", config.TVEManualDefragOption,
-                    "TveDefragOption", config.TveDefragOption) +
+                    "TveDefragOption", config.TveDefragOption,
+                    "TVEBeforeAndAfterAnalysis", config.TVEBeforeAndAfterAnalysis) +
                 Element("NewVolOptions",
                     "IsEnableAutoDefrag", config.NewVolEnableAutoDefrag,
                     "IsEnableRightWrite", config.NewVolEnableIntelliwrite) +
