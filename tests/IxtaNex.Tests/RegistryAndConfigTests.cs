@@ -56,6 +56,7 @@ namespace IxtaNex.Tests
             saved.EnableDailyDataCollection = true;
             saved.DataFileSizeMB = 512;
             saved.TveDefragOption = 5;
+            saved.TVEBeforeAndAfterAnalysis = 2;
             saved.NewVolEnableIntelliwrite = true;
             saved.EnableDirConsolidation = true;
             saved.AdminPermissionEnable = true;
@@ -84,6 +85,7 @@ namespace IxtaNex.Tests
                 Assert.True(read.EnableDailyDataCollection);
                 Assert.Equal(512, read.DataFileSizeMB);
                 Assert.Equal(5, read.TveDefragOption);
+                Assert.Equal(2, read.TVEBeforeAndAfterAnalysis);
                 Assert.True(read.NewVolEnableIntelliwrite);
                 Assert.True(read.EnableDirConsolidation);
                 Assert.True(read.AdminPermissionEnable);

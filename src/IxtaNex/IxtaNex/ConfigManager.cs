@@ -161,7 +161,7 @@ namespace IxtaNex
                     DKConfigData.TVEAuto2DefragOption = XmlHelper.GetXmlInt32Value(list[0], "TVEAuto2DefragOption");
                     DKConfigData.TVEManualDefragOption = XmlHelper.GetXmlInt32Value(list[0], "TVEManualDefragOption");
                     DKConfigData.TveDefragOption = XmlHelper.GetXmlInt32Value(list[0], "TveDefragOption");
-                    DKConfigData.TVEBeforeAndAfterAnalysis = XmlHelper.GetXmlInt32Value(list[0], "TveDefragOption");
+                    DKConfigData.TVEBeforeAndAfterAnalysis = XmlHelper.GetXmlInt32Value(list[0], "TVEBeforeAndAfterAnalysis");
                     return;
 
                 case 9548:
