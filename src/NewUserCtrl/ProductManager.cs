@@ -611,6 +611,7 @@ namespace IxtaNex
 
         public void RequestProductInstallDate()
         {
+            RegistryManager.OnUpdatedRegistryDWordData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
             RegistryManager.GetInstance().RequestRegistryData(1, "", "InstallTime");
         }
@@ -618,24 +619,28 @@ namespace IxtaNex
         // Get the expiration time from the registry
         public void RequestProductExpirationDate()
         {
+            RegistryManager.OnUpdatedRegistryDWordData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
             RegistryManager.GetInstance().RequestRegistryData(2, "\\UserSettings", "ExpirationTime");
         }
 
         public void RequestDashBoardUIDfrgSummaryEnabled()
         {
+            RegistryManager.OnUpdatedRegistryDWordData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
             RegistryManager.GetInstance().RequestRegistryData(2, "\\UserSettings", "DashboardDisableDfrgSummary");
         }
 
         public void RequestDashBoardRefreshTimeout_sec()
         {
+            RegistryManager.OnUpdatedRegistryDWordData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
             RegistryManager.GetInstance().RequestRegistryData(2, "\\UserSettings", "DashboardRefreshInterval");
         }
 
         public void RequestProfileURL()
         {
+            RegistryManager.OnUpdatedRegistryStringData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryStringData += GetFromRegistry;
             RegistryManager.GetInstance().RequestRegistryData(0, "", "LCID");
             RegistryManager.GetInstance().RequestRegistryData(0, "", "RID");
@@ -644,7 +649,9 @@ namespace IxtaNex
 
         public void RequestFeedbackURL()
         {
+            RegistryManager.OnUpdatedRegistryStringData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryStringData += GetFromRegistry;
+            RegistryManager.OnUpdatedRegistryDWordData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
 
             RegistryManager.GetInstance().RequestRegistryData(0, "", "LCID");
@@ -662,7 +669,9 @@ namespace IxtaNex
 
         public void RequestOnlineStoreURL()
         {
+            RegistryManager.OnUpdatedRegistryStringData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryStringData += GetFromRegistry;
+            RegistryManager.OnUpdatedRegistryDWordData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
 
             RegistryManager.GetInstance().RequestRegistryData(0, "", "LCID");
@@ -680,7 +689,9 @@ namespace IxtaNex
 
         public void RequestCheckForUpdateURL()
         {
+            RegistryManager.OnUpdatedRegistryStringData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryStringData += GetFromRegistry;
+            RegistryManager.OnUpdatedRegistryDWordData -= GetFromRegistry;
             RegistryManager.OnUpdatedRegistryDWordData += GetFromRegistry;
 
             RegistryManager.GetInstance().RequestRegistryData(0, "", "LCID");
@@ -722,10 +733,7 @@ namespace IxtaNex
             {
                 UInt64 ullVal = rm.registryValueWord;
 
-                if (ullVal > 0)
-                {
-                    DisableDashboardDfrgSummary = true;
-                }
+                DisableDashboardDfrgSummary = (ullVal > 0);
             }
 
             if (rm.registryKey == "DashboardRefreshInterval")

@@ -152,6 +152,10 @@ namespace IxtaNex.Tests
                 _product.RequestDashBoardRefreshTimeout_sec();
                 _product.RequestDashBoardUIDfrgSummaryEnabled();
                 Assert.True(Wait.Until(() => _product.DisableDashboardDfrgSummary));
+
+                // Each reply is handled once, however many requests have subscribed the handler
+                Assert.Equal(1, installDate.Count);
+                Assert.Equal(1, expirationDate.Count);
             }
             finally
             {
