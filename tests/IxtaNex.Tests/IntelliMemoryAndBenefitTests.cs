@@ -102,6 +102,13 @@ namespace IxtaNex.Tests
             LoadHistory("<Day Num='0'>" + Hour(10, 100, 50, 1000, 500, 40, 400) + "</Day>");
             Assert.Equal(40, _intelliMemory.IOReadFromCache);
 
+            // A history without its weekly statistics reads as a week without I/O
+            _service.WriteState("intellimemory", "<IntelliMemory>" + IoTimes + "</IntelliMemory>");
+            Wait.ForEvent(h => IntelliMemoryMgr.OnUpdatedIntelliMemoryData += h, h => IntelliMemoryMgr.OnUpdatedIntelliMemoryData -= h,
+                _intelliMemory.RequestIntelliMemoryData);
+            Assert.Equal(0, _intelliMemory.IOReadFromCache);
+            Assert.Equal(7 * 24, _intelliMemory.ReadActivityList.Count);
+
             _service.WriteText("intellimemory", "<IntelliMemory><WeeklyStats>");
             _intelliMemory.RequestIntelliMemoryData();
             Assert.True(Wait.Until(() => _intelliMemory.IOReadFromCache == 0 && _intelliMemory.ReadActivityList.Count == 0));

@@ -266,6 +266,7 @@ namespace IxtaNex
                 if (xml.Length == 0)
                 {
                     LogHelper.Log("IntelliMemoryData XML empty. Exiting intelliMemoryDataLock");
+                    IntelliMemoryDataChanged();
                     return;
                 }
 
@@ -278,11 +279,13 @@ namespace IxtaNex
                 catch (Exception ex)
                 {
                     LogHelper.Log(ex, "getIntelliMemoryData-Xml Loading");
+                    IntelliMemoryDataChanged();
                     return;
                 }
 
                 if (ParseXmlString(imXmlDoc) == false)
                 {
+                    IntelliMemoryDataChanged();
                     return;
                 }
 
@@ -342,9 +345,9 @@ namespace IxtaNex
                 weeklyStats = null;
             }
 
+            fillupEmptyData();
             if (weeklyStats != null)
             {
-                fillupEmptyData();
                 daylist = weeklyStats.SelectNodes("//Day");
 
                 if (daylist.Count > 0)
@@ -470,9 +473,9 @@ namespace IxtaNex
             if (totalIOSize > 0) AveWLCapImp = (int)(100 * totalIOSizeFromCache / totalIOSize);
             if (_totalIOTime > 0)
             {
-                if (totalIOSize * 1000 * 1000 < 0)
+                if (totalIOSize > long.MaxValue / (1000 * 1000))
                 {
-                    if (totalIOSize * 1000 < 0)
+                    if (totalIOSize > long.MaxValue / 1000)
                         AveWLCap = totalIOSize / _totalIOTime * 1000 * 1000;
                     else
                         AveWLCap = totalIOSize * 1000 / _totalIOTime * 1000;
@@ -610,9 +613,9 @@ namespace IxtaNex
             if (totalIOSize > 0) AveWLCapImp7Day = (int)(100 * totalIOSizeFromCache / totalIOSize);
             if (_totalIOTime7Day > 0)
             {
-                if (totalIOSize * 1000 * 1000 < 0)
+                if (totalIOSize > long.MaxValue / (1000 * 1000))
                 {
-                    if (totalIOSize * 1000 < 0)
+                    if (totalIOSize > long.MaxValue / 1000)
                         AveWLCap7Day = totalIOSize / _totalIOTime7Day * 1000 * 1000;
                     else
                         AveWLCap7Day = totalIOSize * 1000 / _totalIOTime7Day * 1000;
