@@ -185,6 +185,7 @@ namespace IxtaNex.Tests
 
             config.PollingType = 2;
             config.smptServer = "smtp.example";
+            config.Sender = "Disk \"Health\" <disk@example>";
             config.fileSystemAlert = true;
             config.Password = "n3w-pass";
             _diskHealth.diskMonitorDiskList["G2"].MonitorDiskHealth = MonitorStatus.DISABLED;
@@ -194,6 +195,7 @@ namespace IxtaNex.Tests
             RequestDiskHealthConfig();
             Assert.Equal(2u, config.PollingType);
             Assert.Equal("smtp.example", config.smptServer);
+            Assert.Equal("Disk \"Health\" <disk@example>", config.Sender);
             Assert.True(config.fileSystemAlert);
             Assert.Equal(MonitorStatus.DISABLED, _diskHealth.diskMonitorDiskList["G2"].MonitorDiskHealth);
             byte[] password = ProtectedData.Unprotect(Convert.FromBase64String(config.EncrPassword), null, DataProtectionScope.LocalMachine);

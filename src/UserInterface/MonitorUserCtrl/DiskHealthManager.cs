@@ -487,8 +487,8 @@ namespace IxtaNex
             xmlDataSB.Append("scsi_SSAssessment=\"").Append(healthConfigData.scsi_SSAssessment ? "1" : "0").Append("\"/>");
             
             // Email Config Info
-            xmlDataSB.Append("<EmailConfig smtpServer=\"").Append(healthConfigData.smptServer).Append("\" ");
-            xmlDataSB.Append("userName=\"").Append(healthConfigData.userName).Append("\" ");
+            xmlDataSB.Append("<EmailConfig smtpServer=\"").Append(System.Security.SecurityElement.Escape(healthConfigData.smptServer)).Append("\" ");
+            xmlDataSB.Append("userName=\"").Append(System.Security.SecurityElement.Escape(healthConfigData.userName)).Append("\" ");
 
             if (healthConfigData.Password != "XxYyWwQq")
             {
@@ -498,7 +498,7 @@ namespace IxtaNex
             }
 
             xmlDataSB.Append("Password=\"").Append(healthConfigData.EncrPassword).Append("\" ");              
-            xmlDataSB.Append("Sender=\"").Append(healthConfigData.Sender).Append("\" ");
+            xmlDataSB.Append("Sender=\"").Append(System.Security.SecurityElement.Escape(healthConfigData.Sender)).Append("\" ");
             xmlDataSB.Append("CriticalOnly=\"").Append(healthConfigData.CriticalOnly).Append("\" ");
             xmlDataSB.Append("CriticalAndWarning=\"").Append(healthConfigData.CriticalAndWarning).Append("\" ");
             xmlDataSB.Append("CriticalAndWarningAndInformational=\"").Append(healthConfigData.CriticalAndWarningAndInformational).Append("\"/>");
