@@ -74,6 +74,7 @@ namespace IxtaNex
         /// <returns>the service status</returns>
         public ServiceControllerStatus getStatus()
         {
+            controller.Refresh();
             return controller.Status;
         }
 
@@ -85,6 +86,7 @@ namespace IxtaNex
         /// </returns>
         public bool IsRunning()
         {
+            controller.Refresh();
             return (controller.Status == ServiceControllerStatus.Running) ;
         }
 
@@ -135,6 +137,7 @@ namespace IxtaNex
             }
 
             TimeSpan timeout = TimeSpan.FromMilliseconds(30000);
+            controller.Refresh();
 
             if (controller.Status == ServiceControllerStatus.Running)
             {
@@ -154,6 +157,10 @@ namespace IxtaNex
                 }
             }
             catch (InvalidOperationException)
+            {
+                return false;
+            }
+            catch (System.ServiceProcess.TimeoutException)
             {
                 return false;
             }
@@ -201,6 +208,7 @@ namespace IxtaNex
                 if (oldString.Length == 0)
                 {
                     LogHelper.Log("RebootRequiredData XML empty. Exiting _rebootReqiredDataLock");
+                    RebootRequiredDataChanged();
                 return;
                 }
                 string newString = oldString.Replace("\r\n", "");
@@ -215,6 +223,8 @@ namespace IxtaNex
                 catch (Exception ex)
                 {
                     LogHelper.Log(ex, "getRebootRequiredData-Xml Loading");
+                    _rebootRequiredDataStatus = DFAPI_E_COM;
+                    RebootRequiredDataChanged();
                     return;
                 }
 
