@@ -122,6 +122,7 @@ namespace IxtaNex
                     catch (Exception excp)
                     {
                         LogHelper.Log(excp, "getConfigData-Xml Loading");
+                        ConfigDataChanged();
                         return;
                     }
                     XmlNodeList list = configXmlDoc.SelectNodes("//TelemetryMon");
@@ -196,7 +197,11 @@ namespace IxtaNex
             telemetryDataStatus = (UInt32)status;
             IODataUnavailable = false;
 
-            if (status != 0) return;
+            if (status != 0)
+            {
+                TelemetryDataChanged();
+                return;
+            }
 
             telemetryDataEnable = true;
 
@@ -224,6 +229,7 @@ namespace IxtaNex
                 if (unidata.Length <= 0)
                 {
                     LogHelper.Log("TelemetryData XML empty. Exiting TelemetryDataLock");
+                    TelemetryDataChanged();
                     return;
                 }
 
@@ -239,6 +245,7 @@ namespace IxtaNex
                 catch (Exception excp)
                 {
                     LogHelper.Log(excp, "getTelemetryData-Xml Loading");
+                    TelemetryDataChanged();
                     return;
                 }
 
@@ -522,13 +529,12 @@ namespace IxtaNex
                         }
                     }
                 }
+                pwhru_cpu_UsageList.Sort(delegate(PR_CPU_Usage p1, PR_CPU_Usage p2) { return p2.Percentage.CompareTo(p1.Percentage); });
+                pwhru_io_UsageList.Sort(delegate(IO_Usage p1, IO_Usage p2) { return p2.CumulativeIOs.CompareTo(p1.CumulativeIOs); });
+                pwhru_splitIo_UsageList.Sort(delegate(SplitIO_Usage p1, SplitIO_Usage p2) { return p2.SplitIOs.CompareTo(p1.SplitIOs); });
             }   // lock (TelemetryDataLock)
 
             LogHelper.Log("After:  TelemetryManager.getTelemetryData(): TelemetryDataLock");
-
-            pwhru_cpu_UsageList.Sort(delegate(PR_CPU_Usage p1, PR_CPU_Usage p2) { return p2.Percentage.CompareTo(p1.Percentage); });
-            pwhru_io_UsageList.Sort(delegate(IO_Usage p1, IO_Usage p2) { return p2.CumulativeIOs.CompareTo(p1.CumulativeIOs); });
-            pwhru_splitIo_UsageList.Sort(delegate(SplitIO_Usage p1, SplitIO_Usage p2) { return p2.SplitIOs.CompareTo(p1.SplitIOs); });
 
             TelemetryDataChanged();
         }
