@@ -109,9 +109,9 @@ namespace IxtaNex
 
         public void Start()
         {
+            _count = 0;
             _timer.Change(0, TIMER_PERIOD);
             _isRunning = true;
-            _count = 0;
         }
 
         public void Stop()

@@ -185,6 +185,10 @@ namespace IxtaNex.DataInterface
             _fragmentationMitigation = 0.0;
             _fragsPreventedPercentage = 0.0;
             _iosSaved = 0.0;
+            _avgIoThroughput = 0.0;
+            _avgIoTime = 0.0;
+            _avgIosPerSec = 0.0;
+            _driveLifeSpan = 0.0;
 
             _dictBeforeAndAfter = null;
 
