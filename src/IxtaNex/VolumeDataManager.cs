@@ -264,7 +264,7 @@ namespace IxtaNex
             DISPLAY_DATA oData = new DISPLAY_DATA();
             oData = displayData[cVolumeName];
 
-            long dwOptions = 0;
+            long dwOptions = (endScanData.cVolumeName == cVolumeName) ? endScanData.dwAnalyzeOrDefrag : 0;
             bool IsDefragging = ((dwOptions & (long)EngineOptions.DRO_DEFRAG) == (long)EngineOptions.DRO_DEFRAG) || ((dwOptions & (long)EngineOptions.DRO_RECLAMATION) == (long)EngineOptions.DRO_RECLAMATION);
 
 
@@ -327,7 +327,8 @@ namespace IxtaNex
                     oData.FileName = XmlHelper.UnescapeXML(XmlHelper.GetXmlStringValue(XmlFileNode, "FileName"));
                     oData.FragmentsEliminated = XmlHelper.GetXmlUInt64Value(XmlFileNode, "FragmentsEliminated");
                     oData.FileSize = XmlHelper.GetXmlUInt64Value(XmlFileNode, "FileSize");
-                    mostRecFileData[gui].m_FraggedFileList.Add(oData);
+                    if (mostRecFileData.ContainsKey(gui))
+                        mostRecFileData[gui].m_FraggedFileList.Add(oData);
                 }
             }   // end lock
             LogHelper.Log("After:  VolumeDataManager.getMostRecFragFilesData(): MostRecFileDataLock");
@@ -422,6 +423,7 @@ namespace IxtaNex
                 if (RWSummaryNodeList.Count == 0)
                 {
                     LogHelper.Log("VolumeDataManager RWSummary node list count = 0. Exiting VolumeRWDataLock.");
+                    RwVolumeDataChanged();
                     return;
                 }
 

@@ -15,7 +15,7 @@ namespace IxtaNex.Tests
             "<NumFraggedFiles>20</NumFraggedFiles><NumExcessFrags>80</NumExcessFrags><ExcessDirFrags>4</ExcessDirFrags>" +
             "<LowPerfFilesSize>100000</LowPerfFilesSize><llFragFilesHavingPerformanceLoss>12</llFragFilesHavingPerformanceLoss>" +
             "<llFragDirsHavingPerformanceLoss>2</llFragDirsHavingPerformanceLoss><llLowPerfFrags>30</llLowPerfFrags>" +
-            "<MFTFragments>3</MFTFragments></Figures>" +
+            "<llNumofLowPerfFs>5</llNumofLowPerfFs><MFTFragments>3</MFTFragments></Figures>" +
             "<AfterDefrag><NumFraggedFiles>0</NumFraggedFiles><NumExcessFrags>0</NumExcessFrags><LowPerfFilesSize>0</LowPerfFilesSize></AfterDefrag>" +
             "<File><fileName>C:\\big.iso</fileName><fileSizeInBytes>5000</fileSizeInBytes><excessFragments>40</excessFragments></File>" +
             "<File><fileName>C:\\mail.pst</fileName><fileSizeInBytes>3000</fileSizeInBytes><excessFragments>25</excessFragments></File>" +
@@ -128,6 +128,11 @@ namespace IxtaNex.Tests
             Assert.Equal(100u, _volumes._spaceReclamData["V1"].uPercentReclaiming);
             Assert.Equal(4000UL, _volumes._spaceReclamData["V1"].llClusterProcessed);
             Assert.Equal(Reclaimed, _volumes.endScanData.dwState);
+
+            // After a reclamation the final figures are a defrag's: the low-performing file systems and the MFT
+            _volumes.CorectFinalData("V1");
+            Assert.Equal(5 + 3, _volumes.displayData["V1"].TextData.cExcessFrags);
+            Assert.Equal(0, _volumes.displayData["V1"].TextData.cLowPerfFrags);
         }
 
         [Fact]

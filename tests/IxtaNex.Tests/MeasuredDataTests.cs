@@ -67,6 +67,14 @@ namespace IxtaNex.Tests
             Assert.Equal("C:\\new.db", file.FileName);
             Assert.Equal(7UL, file.FragmentsEliminated);
             Assert.Equal("D:\\a.log", volumes.mostRecFileData["V2"].m_FraggedFileList.Single().FileName);
+
+            // A volume taken off the list while its files are on their way: the reply still comes
+            Wait.ForEvent(h => VolumeDataManager.OnUpdatedMostRecFragFile += h, h => VolumeDataManager.OnUpdatedMostRecFragFile -= h, () =>
+            {
+                volumes.RequestMostRecFragFiles();
+                volumes.RemoveRequestMostRecFragFilesVolume("V1");
+            });
+            Assert.Single(volumes.mostRecFileData["V2"].m_FraggedFileList);
         }
 
         [Fact]
