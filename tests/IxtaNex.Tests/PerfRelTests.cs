@@ -23,6 +23,7 @@ namespace IxtaNex.Tests
             "H " + AnalysisOnly + "FreeSpacePer 50",
             "W " + AnalysisOnly + "FreeSpacePer 15",
             "C " + AnalysisOnly + "FreeSpacePer 50 PageFileFragments 2000",
+            "L " + AnalysisOnly + "FreeSpacePer 50 VolumeSize 1000 llLowPerfFsSize 10",
         };
 
         private readonly ServiceFixture _service;
@@ -127,11 +128,12 @@ namespace IxtaNex.Tests
             Assert.False(_perfRel.CalculateSsdOptimization("V9", true, out before, out after));
         }
 
-        // Reasons: 0 no issues, 2 page file fragmented, 9 free space; recommendations: 0 none, 4 page file critical, 12 free space low
+        // Reasons: 0 no issues, 2 page file fragmented, 9 free space; recommendations: 0 none, 4 page file critical, 7 low-performing
+        // free space, 12 free space low
         [Fact]
         public void ReliabilityLevelReasonsAndRecommendations()
         {
-            RequestPerfRel("H,W,C,", 3);
+            RequestPerfRel("H,W,C,L,", 4);
             VolumeRecomendationManager recommendation = new VolumeRecomendationManager();
 
             Assert.Equal(eReliabilityLevel.Healthy, recommendation.GetReliabilityLevel("H"));
@@ -147,6 +149,10 @@ namespace IxtaNex.Tests
             Assert.Equal(new[] { 2 }, recommendation.reasonList.Select(r => r.ReasonId));
             Assert.Equal(2000UL, recommendation.reasonList[0].param1);
             Assert.Equal(new[] { 4 }, recommendation.healthRecomendaton);
+
+            // Before defrag only, the free space figures without the 1: 10 of the 500 free are low-performing
+            recommendation.GetReliabilityLevel("L");
+            Assert.Equal(new[] { 7 }, recommendation.healthRecomendaton);
 
             Assert.Equal(eReliabilityLevel.NA, recommendation.GetReliabilityLevel("V9"));
         }

@@ -641,13 +641,13 @@ namespace IxtaNex
 
             if (analyze)
             {
-                FreeSpacePer = prData.FreeSpacePer1;
-                llLowPerfFsSize = prData.llLowPerfFsSize1;
+                FreeSpacePer = prData.FreeSpacePer;
+                llLowPerfFsSize = prData.llLowPerfFsSize;
             }
             else
             {
-                FreeSpacePer = prData.FreeSpacePer;
-                llLowPerfFsSize = prData.llLowPerfFsSize;
+                FreeSpacePer = prData.FreeSpacePer1;
+                llLowPerfFsSize = prData.llLowPerfFsSize1;
             }
 
             if (prData.VolumeSize == 0 || FreeSpacePer == 0)
