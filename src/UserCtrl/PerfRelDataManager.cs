@@ -395,7 +395,10 @@ namespace IxtaNex
             }
             else
             {
-                curReadTime = perfdata.FileReadTimeFragmented1 + perfdata.FileReadTimeContiguous1 - perfdata.FileReadTimeContiguous;
+                if (perfdata.FileReadTimeFragmented1 + perfdata.FileReadTimeContiguous1 > perfdata.FileReadTimeContiguous)
+                {
+                    curReadTime = perfdata.FileReadTimeFragmented1 + perfdata.FileReadTimeContiguous1 - perfdata.FileReadTimeContiguous;
+                }
                 fragfilereadTime = perfdata.FileReadTimeFragmented;
             }
             optReadTime = perfdata.FileReadTimeOptimize - perfdata.FileReadTimeContiguous;

@@ -101,7 +101,10 @@ namespace IxtaNex
 
             XmlNodeList selectedPerfReportDataNodeList = activePerfReportDatadoc.SelectNodes("//Volume");
             if (selectedPerfReportDataNodeList.Count == 0)
+            {
+                OnUpdatedPerfReportActiveDataChanged();
                 return;
+            }
 
             for (int k = 0; k < selectedPerfReportDataNodeList.Count; k++)
             {
