@@ -151,6 +151,11 @@ namespace IxtaNex.Tests
             Assert.Equal(new[] { 1UL, 2UL }, log.logList.Select(e => e.FragmentsEliminated));
             Assert.Equal(JOBTYPE.Automatic, log.logList[0].JobType);
             Assert.Equal(DateTime.Today.AddDays(-6), log.logList[1].Date);
+
+            // A volume without jobs: the list empties, and its listeners hear of it
+            Wait.ForEvent(h => JobLogManager.OnUpdatedJobLogData += h, h => JobLogManager.OnUpdatedJobLogData -= h,
+                () => log.RequestJobLogData("V3,", 7));
+            Assert.Empty(log.logList);
         }
 
         private static string GraphData(string volume, int daysAgo, int eliminated)

@@ -105,6 +105,13 @@ namespace IxtaNex.Tests
             Wait.ForEvent(h => FileExclusionManager.OnUpdatedExclData += h, h => FileExclusionManager.OnUpdatedExclData -= h, exclusions.RequestExclusionData);
             Assert.Equal(new[] { "C:\\Temp:True", "C:\\pagefile.sys:False" }, exclusions.excList.Select(x => x.Name + ":" + x.IsDirectory));
 
+            // No exclusions left: the list empties, and its listeners hear of it
+            exclusions.excList.Clear();
+            exclusions.SendExclusionData();
+            exclusions.excList.Add(new ExcData { Name = "C:\\Temp", IsDirectory = true });
+            Wait.ForEvent(h => FileExclusionManager.OnUpdatedExclData += h, h => FileExclusionManager.OnUpdatedExclData -= h, exclusions.RequestExclusionData);
+            Assert.Empty(exclusions.excList);
+
             string folder = Path.Combine(_service.StateDir, "listed");
             Directory.CreateDirectory(Path.Combine(folder, "empty"));
             Directory.CreateDirectory(Path.Combine(folder, "full"));
@@ -115,6 +122,10 @@ namespace IxtaNex.Tests
                 () => exclusions.RequestDirContent(folder));
             Assert.Equal(new[] { "b.txt:False:False", "empty:True:False", "full:True:True" },
                 exclusions.dirList.Select(d => d.Name + ":" + d.bDir + ":" + d.bHasSubEntries));
+
+            Wait.ForEvent(h => FileExclusionManager.OnUpdatedDirContentData += h, h => FileExclusionManager.OnUpdatedDirContentData -= h,
+                () => exclusions.RequestDirContent(Path.Combine(folder, "empty")));
+            Assert.Empty(exclusions.dirList);
         }
 
         [Fact]
@@ -129,6 +140,12 @@ namespace IxtaNex.Tests
             ifaast.fileRecList.Clear();
             Wait.ForEvent(h => IFaastManager.OnUpdatedIFaastData += h, h => IFaastManager.OnUpdatedIFaastData -= h, () => ifaast.RequestIfaastData("C:"));
             Assert.Equal(new[] { "C:\\app\\start.exe", "C:\\app\\data.db" }, ifaast.fileRecList.Select(f => f.FilePath));
+
+            // No files left: the list empties, and its listeners hear of it
+            ifaast.fileRecList.Clear();
+            ifaast.SendIfaastDataToService();
+            Wait.ForEvent(h => IFaastManager.OnUpdatedIFaastData += h, h => IFaastManager.OnUpdatedIFaastData -= h, () => ifaast.RequestIfaastData("C:"));
+            Assert.Empty(ifaast.fileRecList);
 
             Func<string> measurement = () =>
             {

@@ -103,6 +103,7 @@ namespace IxtaNex
                 if (jobLogEntries.Count == 0)
                 {
                     LogHelper.Log("JobLogManager JobLogEntry node list count = 0. Exiting JobLogLock.");
+                    LogDataChanged();
                     return;
                 }
 

@@ -149,6 +149,7 @@ namespace IxtaNex
                 if (excFileList.Count == 0)
                 {
                     LogHelper.Log("File exclusion list node list count = 0. Exiting FileExclusionLock.");
+                    ExclusionDataChanged();
                     return;
                 }
 
@@ -183,6 +184,7 @@ namespace IxtaNex
             XmlNodeList dirListNodes = doc.SelectNodes("//DirFile");
             if (dirListNodes.Count == 0)
             {
+                DirDataChanged();
                 return;
             }
 

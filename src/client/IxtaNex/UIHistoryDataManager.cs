@@ -137,6 +137,9 @@ namespace IxtaNex
 
                 if (graphDataHeaderEntries.Count == 0)
                 {
+                    populated = true;
+                    CalulateBeginDate();
+                    HistoryDataChanged();
                     return;
                 }
 

@@ -160,6 +160,7 @@ namespace IxtaNex
                 if (fileList.Count == 0)
                 {
                     LogHelper.Log("IFAAST file data node list count = 0. Exiting IfaastListLock.");
+                    IFaastDataChanged();
                     return;
                 }
 
