@@ -627,7 +627,7 @@ namespace IxtaNex
 
 			if (tempDisksNode != null)
 			{
-				XmlNodeList disks = tempDisksNode.SelectNodes("//Disk");
+				XmlNodeList disks = tempDisksNode.SelectNodes("Disk");
 				if (disks.Count > 0)
 				{
 					int index = 0;
@@ -673,7 +673,7 @@ namespace IxtaNex
 
 			if (tempDisksNode != null)
 			{
-				XmlNodeList disks = tempDisksNode.SelectNodes("//Disk");
+				XmlNodeList disks = tempDisksNode.SelectNodes("Disk");
 				if (disks.Count > 0)
 				{
 					int pdiskNum = 0;
