@@ -31,7 +31,7 @@ namespace IxtaNex
         public Int64 PercentDiskFragged;
         public Int64 LowPerfFilesSize;
 
-        //District Fragmentation
+        //Directory Fragmentation
         public Int64 LowPerfDirectoriesSize;
 
         //Average frag per file

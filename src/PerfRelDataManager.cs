@@ -25,7 +25,7 @@ namespace IxtaNex
         public UInt32 VolumeFragmentation = 0;
         // indication of actual file fragmentation on the volume as a percentage
         public UInt32 DataFragmentation = 0;
-        // total number of non-residential files that were analyzed
+        // total number of non-resident files that were analyzed
         public UInt64 TotalFiles = 0;
         // average file size, in bytes.  The average file size can be a useful measure of the file mix for the system.
         public UInt64 AverageFileSize = 0;
@@ -214,7 +214,7 @@ namespace IxtaNex
         }
                 
         /// <summary>
-        /// Gets the Performance release data.
+        /// Gets the performance related data.
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The Diskeeper.Core.DkUIEventArgs event.</param>

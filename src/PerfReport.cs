@@ -31,7 +31,7 @@ namespace IxtaNex
             remove { OnUpdatedFragAverageTimeEvent = (UpdateEventHandler)System.Delegate.Remove(OnUpdatedFragAverageTimeEvent, value); }
         }
 
-        public Dictionary<string, VOLUME_PERFREPORT_DATA> perAktifReportVolumeDataList = new Dictionary<string, VOLUME_PERFREPORT_DATA>();
+        public Dictionary<string, VOLUME_PERFREPORT_DATA> perActiveReportVolumeDataList = new Dictionary<string, VOLUME_PERFREPORT_DATA>();
         public Dictionary<string, VOLUME_PERFREPORT_EXPIRED_DATA> perExiredReportVolumeDataList = new Dictionary<string, VOLUME_PERFREPORT_EXPIRED_DATA>();
 
         public uint PctLowPerfFileAfterInstall;
@@ -97,7 +97,7 @@ namespace IxtaNex
             XmlDocument activePerfReportDatadoc = new XmlDocument();
             activePerfReportDatadoc.XmlResolver = null;
             activePerfReportDatadoc.LoadXml(e.CmdXml);
-            perAktifReportVolumeDataList.Clear();
+            perActiveReportVolumeDataList.Clear();
 
             XmlNodeList selectedPerfReportDataNodeList = activePerfReportDatadoc.SelectNodes("//Volume");
             if (selectedPerfReportDataNodeList.Count == 0)
@@ -119,7 +119,7 @@ namespace IxtaNex
                 volData.RWCumulativeFragsPrevented = XmlHelper.GetXmlUInt64Value(hNode, "RWCumulativeFragsPrevented");
 
                 // add to the list
-                perAktifReportVolumeDataList.Add(volData.VolumeID, volData);
+                perActiveReportVolumeDataList.Add(volData.VolumeID, volData);
             }
 
             // raise event
@@ -218,16 +218,16 @@ namespace IxtaNex
             }
             LogHelper.Log("After:  PerfReportDataManager.getFragAverageTimeData(): PerfExpiredVolumeDataLock");
 
-            XmlNodeList unusedPerfsListNodeList = rootNode.SelectNodes("HandleFrag");
-            XmlNode unusedPerfsNode = unusedPerfsListNodeList[0];
+            XmlNodeList handleFragNodeList = rootNode.SelectNodes("HandleFrag");
+            XmlNode handleFragNode = handleFragNodeList[0];
 
-            if (unusedPerfsNode == null)
+            if (handleFragNode == null)
                 return;
 
-            fragAverageTime.FragHandleTimeJIT = XmlHelper.GetXmlUInt64Value(unusedPerfsNode, "FragHandleTimeJIT");
-            fragAverageTime.FragsHandled = XmlHelper.GetXmlUInt64Value(unusedPerfsNode, "FragsHandled");
-            fragAverageTime.FragHandleTimeLegacy = XmlHelper.GetXmlUInt64Value(unusedPerfsNode, "FragHandleTimeLegacy");
-            fragAverageTime.FragsEliminatedLegacy = XmlHelper.GetXmlUInt64Value(unusedPerfsNode, "FragsEliminatedLegacy");
+            fragAverageTime.FragHandleTimeJIT = XmlHelper.GetXmlUInt64Value(handleFragNode, "FragHandleTimeJIT");
+            fragAverageTime.FragsHandled = XmlHelper.GetXmlUInt64Value(handleFragNode, "FragsHandled");
+            fragAverageTime.FragHandleTimeLegacy = XmlHelper.GetXmlUInt64Value(handleFragNode, "FragHandleTimeLegacy");
+            fragAverageTime.FragsEliminatedLegacy = XmlHelper.GetXmlUInt64Value(handleFragNode, "FragsEliminatedLegacy");
         
             OnUpdatedFragAverageTimeDataChanged();
         }

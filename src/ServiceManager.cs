@@ -257,8 +257,8 @@ namespace IxtaNex
             status = DK_NetAPI.SendRequest(server_name, verb, new System.Text.StringBuilder("text/xml"), l, ba, out requestId);
             if (status == 0)
             {
-                CommManager test = CommManager.GetInstance();
-                test.AddCallBackFunc(requestId, this.getRebootRequiredData);
+                CommManager commManager = CommManager.GetInstance();
+                commManager.AddCallBackFunc(requestId, this.getRebootRequiredData);
             }
             else
             {

@@ -76,7 +76,7 @@ namespace IxtaNex
     }
 
     /// <summary>
-    /// REpresents the Trusty CPU Usage data
+    /// Represents the TrendsAndAlerts CPU Usage data
     /// </summary>
     public class TrCPU_Usage
     {

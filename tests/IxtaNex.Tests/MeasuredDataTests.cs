@@ -92,9 +92,9 @@ namespace IxtaNex.Tests
 
             Wait.ForEvent(h => PerfReportDataManager.OnUpdatedPerfReportActiveDataManager += h, h => PerfReportDataManager.OnUpdatedPerfReportActiveDataManager -= h,
                 () => reports.RequestActivePerfReportData("V1,"));
-            Assert.Equal(new[] { "V1" }, reports.perAktifReportVolumeDataList.Keys);
-            Assert.Equal(900UL, reports.perAktifReportVolumeDataList["V1"].IOsSaved);
-            Assert.Equal(12u, reports.perAktifReportVolumeDataList["V1"].PctReadTimeImprovement);
+            Assert.Equal(new[] { "V1" }, reports.perActiveReportVolumeDataList.Keys);
+            Assert.Equal(900UL, reports.perActiveReportVolumeDataList["V1"].IOsSaved);
+            Assert.Equal(12u, reports.perActiveReportVolumeDataList["V1"].PctReadTimeImprovement);
 
             Wait.ForEvent(h => PerfReportDataManager.OnUpdatedPerfReportExpiredDataManager += h, h => PerfReportDataManager.OnUpdatedPerfReportExpiredDataManager -= h,
                 () => reports.RequestExpiredPerfReportData("V1,V2,"));
