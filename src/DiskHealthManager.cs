@@ -253,7 +253,7 @@ namespace IxtaNex
 
         protected void getDiskHealthDataFailure(int status, object content)
         {
-            if (status == 553714832)
+            if (status == ConstantAPP_STATUS._STATUS_NOT_FOUND)
             {
                 _diskHealthNotAvailable = true;
                 DiskHealthDataChanged();

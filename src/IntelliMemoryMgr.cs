@@ -44,7 +44,7 @@ namespace IxtaNex
         public List<IMSysReadActData> ReadActivityList { get { return _sysReadActList; } }
         public List<IMWorkloadCap> WorkloadCapacityList { get { return _inceaCapList; } }
 
-        private uint intelliMemoryDataStatus = 0xA101F001;
+        private uint intelliMemoryDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
         public uint IntelliMemoryDataStatus { get { return intelliMemoryDataStatus; } }
 
         public object intelliMemoryDataLock = new object();
@@ -122,7 +122,7 @@ namespace IxtaNex
             StringBuilder httpHeader = new StringBuilder("IntelliMemory-History"); //in
             StringBuilder destURL = new StringBuilder("/localnet/DKService/IntelliMemory");
 
-            intelliMemoryDataStatus = 0xA101F001;
+            intelliMemoryDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
 
             Encoding enc = System.Text.Encoding.Unicode;
             Byte[] data = enc.GetBytes("");
@@ -207,7 +207,7 @@ namespace IxtaNex
 
         protected void getIntelliMemoryEnabledState(int status, object xmldata)
         {
-            if (status == 0x2101F003)
+            if (status == ConstantAPP_STATUS._STATUS_FEATURE_DISABLED)
             {
                 _intelliMemoryAvailable = false;
             }

@@ -40,25 +40,25 @@ namespace IxtaNex
             {
                 switch (b)
                 {
-                    case 0:
-                    case 1:
-                    case 3:
-                    case 5:
-                    case 7:
-                    case 9:
-                    case 11:
-                    case 13:
+                    case ConstantMapColor.SystemFileColor:
+                    case ConstantMapColor.PageFileColor:
+                    case ConstantMapColor.UsedSpaceColor:
+                    case ConstantMapColor.DirectoryColor:
+                    case ConstantMapColor.PerformanceColor:
+                    case ConstantMapColor.SystemFileColorPerf:
+                    case ConstantMapColor.PageFileColorPerf:
+                    case ConstantMapColor.DirectoryColorPerf:
                         return BlueBrush;
 
-                    case 8:
-                    case 10:
+                    case ConstantMapColor.SystemFileColorFrag:
+                    case ConstantMapColor.PageFileColorFrag:
                         return PinkBrush;
 
-                    case 2:
-                    case 12:
+                    case ConstantMapColor.FragmentColor:
+                    case ConstantMapColor.DirectoryColorFrag:
                         return RedBrush;
 
-                    case 4:
+                    case ConstantMapColor.FreeSpaceColor:
                         return WhiteBrush;
 
                     default:
@@ -69,26 +69,26 @@ namespace IxtaNex
             {
                 switch (b)
                 {
-                    case 3:
-                    case 7:
+                    case ConstantMapColor.UsedSpaceColor:
+                    case ConstantMapColor.PerformanceColor:
                         return BlueBrush;
-                    case 5:
-                    case 13:
+                    case ConstantMapColor.DirectoryColor:
+                    case ConstantMapColor.DirectoryColorPerf:
                         return LightBlueBrush;
-                    case 2:
-                    case 12:
+                    case ConstantMapColor.FragmentColor:
+                    case ConstantMapColor.DirectoryColorFrag:
                         return RedBrush;
-                    case 0:
-                    case 6:
-                    case 8:
-                    case 9:
+                    case ConstantMapColor.SystemFileColor:
+                    case ConstantMapColor.MftZoneFreeSpaceColor:
+                    case ConstantMapColor.SystemFileColorFrag:
+                    case ConstantMapColor.SystemFileColorPerf:
                         return GreenBrush;
-                    case 1:
-                    case 10:
-                    case 11:
+                    case ConstantMapColor.PageFileColor:
+                    case ConstantMapColor.PageFileColorFrag:
+                    case ConstantMapColor.PageFileColorPerf:
                         return YellowBrush;
                     
-                    case 4:
+                    case ConstantMapColor.FreeSpaceColor:
                         return WhiteBrush;
                     default:
                         return WhiteBrush;
@@ -101,7 +101,7 @@ namespace IxtaNex
         {
             switch (b)
             {
-                case 2:
+                case ConstantMapColor.FragmentColor:
                     return RedBrush;
 
                 default:

@@ -110,7 +110,7 @@ namespace IxtaNex
 
         public uint GetTVEEX_LowLimit()
         {
-            return 1024;
+            return Constants.TVEEX_LOW_LIMIT;
         }
 
         public bool IsDkHome()
@@ -853,7 +853,7 @@ namespace IxtaNex
 
                 int productCode = GetProductCode();
 
-                if (productCode == 1)
+                if (productCode == Constants.PRODUCT_CODE_ZALVODOR)
                 {
                     // for dk
                     string locale = System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
@@ -866,12 +866,12 @@ namespace IxtaNex
                         onlineStoreUrl += GetRedirectParameters();
                     }
                 }
-                else if (productCode == 7 || productCode == 9)
+                else if (productCode == Constants.PRODUCT_CODE_VLOCITY_VM || productCode == Constants.PRODUCT_CODE_VLOCITY_SERVER)
                 {
                     // dkdc and pre
                     onlineStoreUrl += "V-locity";
                 }
-                else if (productCode == 11)
+                else if (productCode == Constants.PRODUCT_CODE_VLOCITY_ENDPOINT)
                 {
                     onlineStoreUrl += "V-locityEndpoint";
                 }

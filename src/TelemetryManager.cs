@@ -27,8 +27,8 @@ namespace IxtaNex
 
         XmlDocument configXmlDoc = new XmlDocument();
 
-        public UInt32 telemetryDataStatus = 0xA101F001;
-        public UInt32 configDataStatus = 0xA101F001;
+        public UInt32 telemetryDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
+        public UInt32 configDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
         public bool configDataEnable = false;
         public bool telemetryDataEnable = false;
         public bool IODataUnavailable = false;
@@ -83,7 +83,7 @@ namespace IxtaNex
             Int32 uRetError;
             UInt64 ulRequestID;
             configDataEnable = false;
-            configDataStatus = 0xA101F001;
+            configDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
 
             StringBuilder ID = new StringBuilder("TelemetryConfig-Read");
 			StringBuilder Path = new StringBuilder("/localnet/DKService/Telemetry");
@@ -175,7 +175,7 @@ namespace IxtaNex
             StringBuilder ID = new StringBuilder("TelemetryData");
 			StringBuilder Path = new StringBuilder("/localnet/DKService/Telemetry");
 
-            telemetryDataStatus = 0xA101F001;
+            telemetryDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
             telemetryDataEnable = false;
 
             Encoding uniEncoding = Encoding.Unicode;

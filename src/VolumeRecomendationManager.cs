@@ -471,51 +471,51 @@ namespace IxtaNex
             healthRecomendaton.Clear();
             if (fragHealth == VolumeHealth.VeryCritical)
             {
-                healthRecomendaton.Add(3);
+                healthRecomendaton.Add(Recomendation.RECOMENDATION_VERY_HEAVY);
             }
             else if (fragHealth == VolumeHealth.Critical)
             {
-                healthRecomendaton.Add(2);
+                healthRecomendaton.Add(Recomendation.RECOMENDATION_HEAVY);
             }
             else if (fragHealth == VolumeHealth.Warning)
             {
-                healthRecomendaton.Add(1);
+                healthRecomendaton.Add(Recomendation.RECOMENDATION_MODERATE);
             }
 
             if (pageFileFragHealth == VolumeHealth.Critical)
             {
-                healthRecomendaton.Add(4);
+                healthRecomendaton.Add(Recomendation.PF_RECOMENDATION_CRITICAL);
             }
             else if (pageFileFragHealth == VolumeHealth.Warning)
             {
-                healthRecomendaton.Add(5);
+                healthRecomendaton.Add(Recomendation.PF_RECOMENDATION_WARNING);
             }
 
             if (LowPerfFSHealth == VolumeHealth.Critical)
             {
-                healthRecomendaton.Add(6);
+                healthRecomendaton.Add(Recomendation.LPFS_RECOMENDATION_CRITICAL);
             }
             else if (LowPerfFSHealth == VolumeHealth.Warning)
             {
-                healthRecomendaton.Add(7);
+                healthRecomendaton.Add(Recomendation.LPFS_RECOMENDATION_WARNING);
             }
 
             if (freeSpaceHealth == VolumeHealth.VeryCritical)
             {
-                healthRecomendaton.Add(10);
+                healthRecomendaton.Add(Recomendation.FS_RECOMENDATION_CRITICAL);
             }
             else if (freeSpaceHealth == VolumeHealth.Critical)
             {
-                healthRecomendaton.Add(11);
+                healthRecomendaton.Add(Recomendation.FS_RECOMENDATION_VERY_LOW);
             }
             else if (freeSpaceHealth == VolumeHealth.Warning)
             {
-                healthRecomendaton.Add(12);
+                healthRecomendaton.Add(Recomendation.FS_RECOMENDATION_LOW);
             }
 
             if (healthRecomendaton.Count == 0)
             {
-                healthRecomendaton.Add(0); // No recomendation
+                healthRecomendaton.Add(Recomendation.RECOMENDATION_NO); // No recomendation
             }
 
             return true;
@@ -695,7 +695,7 @@ namespace IxtaNex
                 if (GetPFFragLevel(prData, analyze) != eReliabilityLevel.Healthy)
                 {
                     Reason reasonRecord = new Reason();
-                    reasonRecord.ReasonId = 2;
+                    reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_PAGEFILEFRAGMENTED_REASON;
                     reasonRecord.param1 = _PageFileFragments;
                     reasonList.Add(reasonRecord);
                 }
@@ -708,14 +708,14 @@ namespace IxtaNex
                         if (GetVolFragLevel(prData, analyze) == eReliabilityLevel.Warning)
                         {
                             Reason reasonRecord = new Reason();
-                            reasonRecord.ReasonId = 5;
+                            reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_VOLUME_FRAGMENTED_WARNING;
                             reasonRecord.param1 = _LowPerformingFragments;
                             reasonList.Add(reasonRecord);
                         }
                         else
                         {
                             Reason reasonRecord = new Reason();
-                            reasonRecord.ReasonId = 6;
+                            reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_VOLUME_FRAGMENTED_REASON_NEW;
                             reasonRecord.param1 = _LowPerformingFragments;
                             reasonList.Add(reasonRecord);
                         }
@@ -730,14 +730,14 @@ namespace IxtaNex
                         if (level == eReliabilityLevel.Warning)
                         {
                             Reason reasonRecord = new Reason();
-                            reasonRecord.ReasonId = 7;
+                            reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_VOLUME_FRAGMENTED_MODERATELY;
                             reasonRecord.param1 = _LowPerformingFragments;
                             reasonList.Add(reasonRecord);
                         }
                         else
                         {
                             Reason reasonRecord = new Reason();
-                            reasonRecord.ReasonId = 8;
+                            reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_VOLUME_FRAGMENTED_HEAVILY;
                             reasonRecord.param1 = _LowPerformingFragments;
                             reasonList.Add(reasonRecord);
                         }
@@ -747,7 +747,7 @@ namespace IxtaNex
                 if (GetFreeSpacePercentRelLevel(prData, analyze) != eReliabilityLevel.Healthy)
                 {
                     Reason reasonRecord = new Reason();
-                    reasonRecord.ReasonId = 9;
+                    reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_FREESPACE_REASON;
                     reasonRecord.param1 = _FreeSpacePer;
                     reasonList.Add(reasonRecord);
                 }
@@ -759,14 +759,14 @@ namespace IxtaNex
                     if (level == eReliabilityLevel.Warning)
                     {
                         Reason reasonRecord = new Reason();
-                        reasonRecord.ReasonId = 10;
+                        reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_LPFS_WARNING;
                         reasonRecord.param1 = _LowPerformingFragments;
                         reasonList.Add(reasonRecord);
                     }
                     else
                     {
                         Reason reasonRecord = new Reason();
-                        reasonRecord.ReasonId = 11;
+                        reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_LPFS_CRITICAL;
                         reasonRecord.param1 = _LowPerformingFragments;
                         reasonList.Add(reasonRecord);
                     }
@@ -777,7 +777,7 @@ namespace IxtaNex
             else
             {
                 Reason reasonRecord = new Reason();
-                reasonRecord.ReasonId = 0;
+                reasonRecord.ReasonId = ReasonConstant.IDS_RELIAB_HEALTHY_NOISSUES;
                 reasonRecord.param1 = 0;
                 reasonList.Add(reasonRecord);
             }

@@ -16,7 +16,7 @@ namespace IxtaNex.DataInterface
         public static object BenefitAnalyzerDataLock = new object();
 
         // Analyzer data status
-        private uint _benefitAnalyzerDataStatus = 2701258753u;
+        private uint _benefitAnalyzerDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
 
         private DateTime _lastUpdateTime = new DateTime();
         private BenefitAnalyzerState _currentState = BenefitAnalyzerState.NotStarted;
@@ -315,7 +315,7 @@ namespace IxtaNex.DataInterface
             ulong uuid;
             StringBuilder strXmlCmd = new StringBuilder(@"GetState");
             StringBuilder strPath = new StringBuilder(@"/localnet/DKService/BenefitAnalyzer");
-            _benefitAnalyzerDataStatus = 2701258753u;
+            _benefitAnalyzerDataStatus = ConstantAPP_STATUS._STATUS_INVALID_STATE;
             System.Text.Encoding encoding = System.Text.Encoding.Unicode;
             byte[] items = encoding.GetBytes("");
             uint nDataLength = (uint)items.Length;
