@@ -133,8 +133,7 @@ namespace IxtaNex
 
         public void RequestJobLogData(string strVolGUIDs, uint days)
         {            
-            DateTime dt = new DateTime();
-            dt = DateTime.Now;
+            DateTime dt = DateTime.Now;
             RpcCommMgr.GetInstance().RequestJobLogData(strVolGUIDs, days, (uint) dt.Year, (uint) dt.Month, (uint) dt.Day);
         }
 

@@ -332,7 +332,7 @@ namespace IxtaNex
                     }
                     else
                     {
-                        perfRelvolumeData.Add((string)perfData.VolumeName, (PR_FILE_RECORD)perfData);
+                        perfRelvolumeData.Add(perfData.VolumeName, perfData);
                     }
 
                     OnUpdatedPerfRelVolumeDataChanged(perfData.VolumeName);
@@ -367,8 +367,8 @@ namespace IxtaNex
             optReadTime = 0;
             curReadAllTime = 0;
             optReadAllTime = 0;
-            improvement = (UInt32)0;
-            improvementAll = (UInt32)0;
+            improvement = 0;
+            improvementAll = 0;
 
             UInt64 fragfilereadTime = 0;
             UInt64 displayAllReadSize = 0;
@@ -377,8 +377,7 @@ namespace IxtaNex
             {
                 return false;
             }
-            PR_FILE_RECORD perfdata = new PR_FILE_RECORD();
-            perfdata = (PR_FILE_RECORD)perfRelvolumeData[strVolumeGuid];
+            PR_FILE_RECORD perfdata = perfRelvolumeData[strVolumeGuid];
             if (perfdata.FileReadTimeOptimize1 <= 0)
             {
                 Datatype = true;
@@ -474,8 +473,7 @@ namespace IxtaNex
                 return false;
             }
             
-            PR_FILE_RECORD perfdata = new PR_FILE_RECORD();
-            perfdata = (PR_FILE_RECORD)perfRelvolumeData[strVolumeGuid];
+            PR_FILE_RECORD perfdata = perfRelvolumeData[strVolumeGuid];
 
             if (Datatype)
             {

@@ -396,7 +396,7 @@ namespace IxtaNex
 		
         public void SetFragMitigation(int fragMitiOption)
         {
-            int newOption = (int) fragMitiOption;
+            int newOption = fragMitiOption;
             if (newOption < 1 || newOption > 4)
             {
                 newOption = 4;
@@ -457,7 +457,6 @@ namespace IxtaNex
         private string GetJobXMLPath(string volumeName, DkJobType jobType)
         {
             string jobTypeString = ""; 
-            string xmlPath = ""; 
 
             if (jobType == DkJobType.AutomaticJob)
             {
@@ -469,14 +468,12 @@ namespace IxtaNex
                 jobTypeString =  "BootTimeDefrag";
             }
 
-            xmlPath = "Scheduler/Jobs/Job[Name=\"" + volumeName + ":" + jobTypeString + "\"]";
-
-            return xmlPath;
+            return "Scheduler/Jobs/Job[Name=\"" + volumeName + ":" + jobTypeString + "\"]";
         }
 
         public void SetSpaceReclamation(int spaceReclamOption)
         {
-            int newOption = (int) spaceReclamOption;
+            int newOption = spaceReclamOption;
             if (newOption < 1 || newOption > 3)
             {
                 newOption = 2;
@@ -500,20 +497,12 @@ namespace IxtaNex
         // Configuration Settings methods
         private string GetConfigSettingXMLPath()
         {
-            string xmlPath = "";
-
-            xmlPath = "Scheduler/ConfigSetting";
-
-            return xmlPath;
+            return "Scheduler/ConfigSetting";
         }
 
         private string GetDisksXMLPath()
         {
-            string xmlPath = "";
-
-            xmlPath = "Scheduler/ConfigSetting/Disks";
-
-            return xmlPath;
+            return "Scheduler/ConfigSetting/Disks";
         }
 
         // Job Functions

@@ -65,7 +65,6 @@ namespace IxtaNex
         {
             serviceName = ServiceName;
             controller.ServiceName = serviceName;
-            controller.GetType();
         }
 
         /// <summary>

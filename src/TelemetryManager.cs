@@ -128,7 +128,7 @@ namespace IxtaNex
                     XmlNodeList list = configXmlDoc.SelectNodes("//TelemetryMon");
                     if (list.Count > 0)
                     {
-                        XmlNode node = (XmlNode)(list[0]);
+                        XmlNode node = list[0];
                         configData.MonLevel = UInt32.Parse(node.Attributes["MonLevel"].Value);
                         configDataEnable = true;
                     }
@@ -150,7 +150,7 @@ namespace IxtaNex
             XmlNodeList list = configXmlDoc.SelectNodes("//TelemetryMon");
             if (list.Count <= 0) return;
 
-            XmlNode node = (XmlNode)(list[0]);
+            XmlNode node = list[0];
             node.Attributes["MonLevel"].Value = configData.MonLevel.ToString();
 
             StringWriter strWriter = new StringWriter();
@@ -269,7 +269,7 @@ namespace IxtaNex
                         {
                             for (int i = 0; i < list1.Count; ++i)
                             {
-                                XmlNode node2 = (XmlNode)(list1[i]);
+                                XmlNode node2 = list1[i];
                                 CPU_Usage cpu_Usage = new CPU_Usage();
                                 cpu_Usage.Hour = UInt32.Parse(node2.Attributes["Hour"].Value);
                                 cpu_Usage.Percentage = Single.Parse(node2.ChildNodes[0].Value, new CultureInfo("en-us"));
@@ -294,7 +294,7 @@ namespace IxtaNex
                         {
                             for (int i = 0; i < list1.Count; ++i)
                             {
-                                XmlNode node2 = (XmlNode)(list1[i]);
+                                XmlNode node2 = list1[i];
                                 IO_Activity io_activity = new IO_Activity();
                                 io_activity.Hour = UInt32.Parse(node2.Attributes["Hour"].Value);
                                 io_activity.TotalNumberOfIOs = UInt32.Parse(node2.ChildNodes[0].Value);
@@ -322,7 +322,7 @@ namespace IxtaNex
                             {
                                 for (int i = 0; i < list1.Count; ++i)
                                 {
-                                    XmlNode node2 = (XmlNode)(list1[i]);
+                                    XmlNode node2 = list1[i];
                                     PR_CPU_Usage pr_cpu_Usage = new PR_CPU_Usage();
                                     pr_cpu_Usage.Name = node2.Attributes["Name"].Value;
                                     pr_cpu_Usage.Percentage = Single.Parse(node2.Attributes["Percentage"].Value, new CultureInfo("en-us"));
@@ -352,7 +352,7 @@ namespace IxtaNex
                             {
                                 for (int i = 0; i < list1.Count; ++i)
                                 {
-                                    XmlNode node2 = (XmlNode)(list1[i]);
+                                    XmlNode node2 = list1[i];
                                     IO_Usage pr_io_Usage = new IO_Usage();
                                     pr_io_Usage.Name = node2.Attributes["Name"].Value;
                                     pr_io_Usage.CumulativeIOs = UInt64.Parse(node2.Attributes["CumulativeIOs"].Value);
@@ -382,7 +382,7 @@ namespace IxtaNex
                             {
                                 for (int i = 0; i < list1.Count; ++i)
                                 {
-                                    XmlNode node2 = (XmlNode)(list1[i]);
+                                    XmlNode node2 = list1[i];
                                     SplitIO_Usage pr_sio_Usage = new SplitIO_Usage();
                                     pr_sio_Usage.Name = node2.Attributes["Name"].Value;
                                     pr_sio_Usage.SplitIOs = UInt64.Parse(node2.Attributes["SplitIOs"].Value);
@@ -412,7 +412,7 @@ namespace IxtaNex
                             {
                                 for (int i = 0; i < list1.Count; ++i)
                                 {
-                                    XmlNode node2 = (XmlNode)(list1[i]);
+                                    XmlNode node2 = list1[i];
                                     IO_Usage pr_io_Usage = new IO_Usage();
                                     pr_io_Usage.Name = node2.Attributes["Name"].Value;
                                     pr_io_Usage.CumulativeIOs = UInt64.Parse(node2.Attributes["CumulativeIOs"].Value);
@@ -441,7 +441,7 @@ namespace IxtaNex
                             {
                                 for (int i = 0; i < list1.Count; ++i)
                                 {
-                                    XmlNode node2 = (XmlNode)(list1[i]);
+                                    XmlNode node2 = list1[i];
                                     SplitIO_Usage pr_sio_Usage = new SplitIO_Usage();
                                     pr_sio_Usage.Name = node2.Attributes["Name"].Value;
                                     pr_sio_Usage.SplitIOs = UInt64.Parse(node2.Attributes["SplitIOs"].Value);
@@ -467,7 +467,7 @@ namespace IxtaNex
                         {
                             for (int i = 0; i < list1.Count; ++i)
                             {
-                                XmlNode node2 = (XmlNode)(list1[i]);
+                                XmlNode node2 = list1[i];
                                 VolumeTrends volumeTrend = new VolumeTrends();
                                 volumeTrend.Name = node2.Attributes["Name"].Value;
                                 volumeTrend.Size = UInt64.Parse(node2.Attributes["Size"].Value);
@@ -515,7 +515,7 @@ namespace IxtaNex
                             {
                                 for (int i = 0; i < list2.Count; ++i)
                                 {
-                                    XmlNode node2 = (XmlNode)(list2[i]);
+                                    XmlNode node2 = list2[i];
                                     TrCPU_Usage pr = new TrCPU_Usage();
                                     pr.Name = node2.Attributes["Name"].Value;
                                     pr.PeakPercentage = Single.Parse(node2.Attributes["PeakPercentage"].Value, new CultureInfo("en-us"));

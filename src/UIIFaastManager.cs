@@ -187,12 +187,12 @@ namespace IxtaNex
 
         public void StartIfaastMeasurement(string VolumeName)
         {
-            RpcCommMgr.GetInstance().DKRpcSendVolumeCommand((uint)ServiceToUICmdId.SERVICE_START_IFAAST, VolumeName);
+            RpcCommMgr.GetInstance().DKRpcSendVolumeCommand(ServiceToUICmdId.SERVICE_START_IFAAST, VolumeName);
         }
 
         public void StopIfaastMeasurement(string VolumeName)
         {
-            RpcCommMgr.GetInstance().DKRpcSendVolumeCommand((uint)ServiceToUICmdId.SERVICE_STOP_IFAAST, VolumeName);
+            RpcCommMgr.GetInstance().DKRpcSendVolumeCommand(ServiceToUICmdId.SERVICE_STOP_IFAAST, VolumeName);
         }
 
         public void SendIfaastDataToService()

@@ -261,8 +261,7 @@ namespace IxtaNex
             if (displayData.ContainsKey(cVolumeName) == false)
                 return;
 
-            DISPLAY_DATA oData = new DISPLAY_DATA();
-            oData = displayData[cVolumeName];
+            DISPLAY_DATA oData = displayData[cVolumeName];
 
             long dwOptions = (endScanData.cVolumeName == cVolumeName) ? endScanData.dwAnalyzeOrDefrag : 0;
             bool IsDefragging = ((dwOptions & (long)EngineOptions.DRO_DEFRAG) == (long)EngineOptions.DRO_DEFRAG) || ((dwOptions & (long)EngineOptions.DRO_RECLAMATION) == (long)EngineOptions.DRO_RECLAMATION);

@@ -35,8 +35,7 @@ namespace IxtaNex
             if (!perfRelDataManager.perfRelvolumeData.ContainsKey(volGuid))
                 return eReliabilityLevel.NA;
 
-            PR_FILE_RECORD prData = new PR_FILE_RECORD();
-            prData = perfRelDataManager.perfRelvolumeData[volGuid];
+            PR_FILE_RECORD prData = perfRelDataManager.perfRelvolumeData[volGuid];
 
             bool analyze = AnlDefType(volGuid);
 
@@ -76,8 +75,7 @@ namespace IxtaNex
             if (!perfRelDataManager.perfRelvolumeData.ContainsKey(volGuid))
                 return false;
 
-            PR_FILE_RECORD prData = new PR_FILE_RECORD();
-            prData = perfRelDataManager.perfRelvolumeData[volGuid];
+            PR_FILE_RECORD prData = perfRelDataManager.perfRelvolumeData[volGuid];
 
             // If it is defrag only then LowPerformingFragments1 is set to ULONGLONG_MAX
             if (prData.LowPerformingFragments1 == UInt64.MaxValue)
@@ -409,8 +407,8 @@ namespace IxtaNex
             if (ullAveFileSize > 0 && ullAveFSSize > 0)
             {
 
-                WarningAveFSSizeThreshold = Math.Min(ullAveFileSize, (ulong)WarningAveFSSizeThreshold);
-                CriticalAveFSSizeThreshold = Math.Min(ullAveFileSize / 2, (ulong)CriticalAveFSSizeThreshold);
+                WarningAveFSSizeThreshold = Math.Min(ullAveFileSize, WarningAveFSSizeThreshold);
+                CriticalAveFSSizeThreshold = Math.Min(ullAveFileSize / 2, CriticalAveFSSizeThreshold);
             }
 
         }
@@ -456,8 +454,7 @@ namespace IxtaNex
 
             bool analyze = AnlDefType(volGuid);
 
-            PR_FILE_RECORD prData = new PR_FILE_RECORD();
-            prData = perfRelDataManager.perfRelvolumeData[volGuid];
+            PR_FILE_RECORD prData = perfRelDataManager.perfRelvolumeData[volGuid];
 
             lastUpdateDateTime = prData.UpdateDateTime;
 
@@ -682,8 +679,7 @@ namespace IxtaNex
 
             bool analyze = AnlDefType(volGuid);
 
-            PR_FILE_RECORD prData = new PR_FILE_RECORD();
-            prData = perfRelDataManager.perfRelvolumeData[volGuid];
+            PR_FILE_RECORD prData = perfRelDataManager.perfRelvolumeData[volGuid];
 
 
             if (eRelLevel == eReliabilityLevel.Critical ||

@@ -255,7 +255,6 @@ namespace IxtaNex
             noteBuilder.Append("<");
             noteBuilder.Append(nodeName);
             noteBuilder.Append(">");
-            NodeValue.GetType().ToString();
             if (NodeValue.GetType() == true.GetType())
             {
                 if (NodeValue.ToString() == "True")

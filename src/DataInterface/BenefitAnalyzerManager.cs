@@ -257,7 +257,7 @@ namespace IxtaNex.DataInterface
             StringBuilder szCommandString = new StringBuilder("StartAnalysis");
             StringBuilder szDataObject = new StringBuilder(@"/localnet/DKService/BenefitAnalyzer");
             System.Text.Encoding encoding = System.Text.Encoding.Unicode;
-            string data = string.Format("<Settings IntelliMemory=\"{0}\" DefragEnabled=\"{1}\" DefragMode=\"{2}\" />", useIntelliMemory ? (int)1 : (int)0, useFragMitigation ? (int)1 : (int)0, mode);
+            string data = string.Format("<Settings IntelliMemory=\"{0}\" DefragEnabled=\"{1}\" DefragMode=\"{2}\" />", useIntelliMemory ? 1 : 0, useFragMitigation ? 1 : 0, mode);
             byte[] items = encoding.GetBytes(data);
 
             uint nDataLength = (uint)items.Length;
